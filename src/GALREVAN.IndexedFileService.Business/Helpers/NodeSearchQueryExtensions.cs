@@ -1,0 +1,290 @@
+using Nest;
+using GALREVAN.FileManagementService.Entities.Enums;
+using GALREVAN.FileManagementService.Models;
+using GALREVAN.SearchService.Common.Helper;
+using GALREVAN.SearchService.Entities;
+using System.Linq.Expressions;
+
+namespace GALREVAN.IndexedFileService.Business.Helpers
+{
+
+    public static class NodeSearchQueryExtensions
+    {
+        public static QueryContainer BuildSimpleNodeBaseQuery(this NodeBaseQueryModel query, Guid applicationId)
+        {
+            QueryContainer queryContainer = null;
+            queryContainer &= ((TermQuery)new TermQuery
+            {
+                Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("IsDeleted")), (double?)null, (string)null),
+                Value = false
+            });
+
+            queryContainer &= ((TermQuery)new TermQuery
+            {
+                Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.ApplicationId.Suffix("keyword")), (double?)null, (string)null),
+                Value = applicationId.ToString()
+            });
+            queryContainer &= ((QueryContainer)new BoolQuery
+            {
+                MustNot = new List<QueryContainer> {
+                    new TermQuery
+                    {
+                        Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("NodeTypeObj").Suffix("keyword")), (double?)null, (string)null),
+                        Value = "File"
+                    }
+                }
+            });
+            MinimumShouldMatch percentage = MinimumShouldMatch.Percentage(100.0);
+            if (query.Id.HasValue)
+            {
+                queryContainer &= ((QueryContainer)new MatchQuery
+                {
+                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.Id), (double?)null, (string)null),
+                    Query = query.Id.Value.ToString(),
+                    MinimumShouldMatch = percentage
+                });
+            }
+            if (query.ListId != null && query.ListId.Any())
+            {
+                queryContainer &= SearchQueryHelper.BuildListSearchQuery<Guid>(query.ListId, (Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.Id));
+            }
+            if (query.ListTextSearch != null && query.ListTextSearch.Any())
+            {
+                queryContainer &= SearchQueryHelper.BuildListTextSearchQuery(query.ListTextSearch, query.MinimumShouldMatch);
+            }
+            if (!string.IsNullOrWhiteSpace(query.FullTextSearch))
+            {
+                queryContainer &= SearchQueryHelper.BuildFullTextSearchQuery(query.FullTextSearch, query.MinimumShouldMatch);
+            }
+            if (query.OwnerId.HasValue)
+            {
+                queryContainer &= ((TermQuery)new TermQuery
+                {
+                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.OwnerId.Suffix("keyword")), (double?)null, (string)null),
+                    Value = query.OwnerId.Value.ToString()
+                });
+            }
+            if (query.Types != null && query.Types.Any())
+            {
+                queryContainer &= SearchQueryHelper.BuildListSearchQuery<string>(query.Types, (Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("Type").Suffix("keyword")));
+            }
+            if (query.Labels != null && query.Labels.Any())
+            {
+                queryContainer &= SearchQueryHelper.BuildListSearchQuery<string>(query.Labels, (Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("Labels").Suffix("keyword")));
+            }
+            if (query.WorkflowState != null && query.WorkflowState.Any())
+            {
+                queryContainer &= SearchQueryHelper.BuildListSearchQuery(query.WorkflowState, (Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("WorkflowState").Suffix("keyword")));
+            }
+            if (!query.IncludeFile)
+            {
+                queryContainer &= ((QueryContainer)new BoolQuery
+                {
+                    MustNot = new List<QueryContainer> {
+     new TermQuery
+     {
+         Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("NodeTypeObj").Suffix("keyword")), (double?)null, (string)null),
+         Value = NodeTypeEnum.File
+     }
+                }
+                });
+            }
+            if (query.IsPublish.HasValue)
+            {
+                queryContainer &= ((QueryContainer)new MatchQuery
+                {
+                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("IsPublish")), (double?)null, (string)null),
+                    Query = query.IsPublish.Value.ToString()
+                });
+            }
+            if (query.IsSearchable.HasValue)
+            {
+                queryContainer &= ((QueryContainer)new MatchQuery
+                {
+                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("IsSearchable").Suffix("keyword")), (double?)null, (string)null),
+                    Query = query.IsSearchable.Value.ToString()
+                });
+            }
+            if (query.RelatedRoles != null && query.RelatedRoles.Any())
+            {
+                List<QueryContainer> list = new List<QueryContainer>();
+                foreach (string relatedRole in query.RelatedRoles)
+                {
+                    list.Add(new MatchQuery
+                    {
+                        Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("RelatedRoleCode")), (double?)null, (string)null),
+                        Query = "*" + relatedRole + "*",
+                        MinimumShouldMatch = percentage
+                    });
+                    queryContainer &= (QueryContainer)new BoolQuery
+                    {
+                        Should = list
+                    };
+                }
+            }
+            if (query.MetaDataQueries != null && query.MetaDataQueries.Any())
+            {
+                queryContainer &= query.BuildMetadataSearch(query.MinimumShouldMatch);
+            }
+            if (query.LastModifiedDateFrom.HasValue)
+            {
+                queryContainer &= ((QueryContainer)new DateRangeQuery
+                {
+                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("LastModifiedOnDate")), (double?)null, (string)null),
+                    GreaterThanOrEqualTo = query.LastModifiedDateFrom.Value
+                });
+            }
+            if (query.LastModifiedDateTo.HasValue)
+            {
+                queryContainer &= ((QueryContainer)new DateRangeQuery
+                {
+                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("LastModifiedOnDate")), (double?)null, (string)null),
+                    LessThanOrEqualTo = query.LastModifiedDateTo.Value
+                });
+            }
+            if (query.CreatedOnDateFrom.HasValue)
+            {
+                queryContainer &= ((QueryContainer)new DateRangeQuery
+                {
+                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("CreatedOnDate")), (double?)null, (string)null),
+                    GreaterThanOrEqualTo = query.CreatedOnDateFrom.Value
+                });
+            }
+            if (query.CreatedOnDateTo.HasValue)
+            {
+                queryContainer &= ((QueryContainer)new DateRangeQuery
+                {
+                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("CreatedOnDate")), (double?)null, (string)null),
+                    LessThanOrEqualTo = query.CreatedOnDateTo.Value
+                });
+            }
+            if (query.PublishDateFrom.HasValue)
+            {
+                List<QueryContainer> publishFromQueries = new List<QueryContainer>();
+                publishFromQueries.Add(new DateRangeQuery
+                {
+                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("PublishStartDate")), (double?)null, (string)null),
+                    GreaterThanOrEqualTo = query.PublishDateFrom.Value
+                });
+                publishFromQueries.Add(new DateRangeQuery
+                {
+                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("PublishEndDate")), (double?)null, (string)null),
+                    GreaterThanOrEqualTo = query.PublishDateFrom.Value
+                });
+                queryContainer &= (QueryContainer)new BoolQuery
+                {
+                    Should = publishFromQueries
+                };
+            }
+            if (query.PublishDateTo.HasValue)
+            {
+                List<QueryContainer> publishToQueries = new List<QueryContainer>();
+                publishToQueries.Add(new DateRangeQuery
+                {
+                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("PublishStartDate")), (double?)null, (string)null),
+                    LessThanOrEqualTo = query.PublishDateTo.Value
+                });
+                publishToQueries.Add(new DateRangeQuery
+                {
+                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("PublishEndDate")), (double?)null, (string)null),
+                    LessThanOrEqualTo = query.PublishDateTo.Value
+                });
+                queryContainer &= (QueryContainer)new BoolQuery
+                {
+                    Should = publishToQueries
+                };
+            }
+            if (!string.IsNullOrEmpty(query.RawQueryES))
+            {
+                queryContainer &= (QueryContainer)new RawQuery(query.RawQueryES);
+            }
+            return queryContainer;
+        }
+
+        public static QueryContainer BuildSimpleNodeQuery(this NodeQueryModel query, Guid applicationId)
+        {
+            #region [ METADATAs ]
+            var queryContainer = query.BuildSimpleNodeBaseQuery(applicationId);
+            if (!string.IsNullOrEmpty(query.Name))
+            {
+                queryContainer &= new MultiMatchQuery()
+                {
+                    Type = TextQueryType.BoolPrefix,
+                    Fields = Infer.Field<SearchDocument>(x => x.Title),
+                    Query = query.Name,
+                    MinimumShouldMatch = MinimumShouldMatch.Percentage(query.MinimumShouldMatch),
+                };
+            }
+            if (!string.IsNullOrWhiteSpace(query.Type))
+            {
+                queryContainer &= new TermQuery()
+                {
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("Type").Suffix("keyword")),
+                    Value = query.Type
+                };
+            }
+            if (query.WorkflowStatus != null
+                && query.WorkflowStatus.Any())
+            {
+                queryContainer &= new TermQuery()
+                {
+                    Field = Infer.Field<SearchDocument>(x => x.Metadata.Suffix("WorkflowStatus").Suffix("keyword")),
+                    Value = query.WorkflowStatus
+                };
+            }
+            if (query.NodeTypeObj != null)
+            {
+                queryContainer &= new TermQuery()
+                {
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("NodeTypeObj").Suffix("keyword")),
+                    Value = query.NodeTypeObj.Value.ToString()
+                };
+            }
+
+            #endregion
+
+            return queryContainer;
+        }
+
+        public static List<ISort> BuildSimpleSorts(this string sortExpression)
+        {
+            var orders = SearchQueryHelper.BuildSimpleBaseSorts(sortExpression);
+
+            var orders1 = SearchQueryHelper.BuildSimpleBaseSorts(sortExpression, x =>
+            {
+                switch (x)
+                {
+                    case "Name":
+                        return Infer.Field<SearchDocument>(y => y.AdditionProperties.Suffix("Name").Suffix("Keyword"));
+                    default:
+                        return null;
+                };
+
+            });
+            orders.AddRange(orders1);
+            return orders;
+        }
+
+        /// <summary>
+        /// Parent folder filter
+        /// </summary>
+        /// <param name="query">Node query.</param>
+        /// <returns></returns>
+        public static QueryContainer BuildParentIdExpression(this NodeQueryModel query)
+        {
+            QueryContainer queryContainer = null;
+            if (query.ParentId.HasValue && query.ParentId != Guid.Empty)
+            {
+                var filePath = query.GetRecursive is true
+                ? Infer.Field<SearchDocument>(x => x.ParentIds)
+                : Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("ParentId").Suffix("keyword"));
+                queryContainer &= new TermQuery()
+                {
+                    Field = filePath,
+                    Value = query.ParentId.Value.ToString(),
+                };
+            }
+            return queryContainer;
+        }
+    }
+}
