@@ -10,8 +10,6 @@ using GALREVAN.SearchService.Entities;
 using GALREVAN.FileManagementService.Common;
 using GALREVAN.FileManagementService.Entities.Enums;
 using GALREVAN.FileManagementService.Models;
-using GALREVAN.FileManagementService.Entities.Constants;
-using GALREVAN.SearchService.Common.Enum;
 
 namespace GALREVAN.FileManagementService.Business
 {

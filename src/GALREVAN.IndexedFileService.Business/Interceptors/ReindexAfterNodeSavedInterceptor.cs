@@ -4,7 +4,6 @@ using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Entities.Metadata;
 using Hangfire;
-using GALREVAN.FileManagementService.Entities.Models.Nodes;
 
 namespace GALREVAN.FileManagementService.Business.Interceptors
 {

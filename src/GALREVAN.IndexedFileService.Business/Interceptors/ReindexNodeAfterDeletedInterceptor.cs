@@ -3,7 +3,6 @@ using GALREVAN.FileManagementService.Business.Nodes.Interceptors;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.Framework.Business;
 using Hangfire;
-using GALREVAN.FileManagementService.Entities.Models.Nodes;
 
 namespace GALREVAN.FileManagementService.Business.Interceptors
 {

@@ -2,19 +2,10 @@ using System.Linq.Expressions;
 
 using Microsoft.Extensions.Logging;
 
-using GALREVAN.FileManagementService.Common.Constants;
-using GALREVAN.FileManagementService.Common.Extensions;
 using GALREVAN.FileManagementService.Entities;
-using GALREVAN.FileManagementService.Entities.Models.Nodes;
-using GALREVAN.FileManagementService.Entities.Models.Search;
-using GALREVAN.FileManagementService.Models.Files.Requests;
-using GALREVAN.FileManagementService.Models.Nodes.Requests;
-using GALREVAN.FileManagementService.Models.Nodes.Responses;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Common.Constants;
 using GALREVAN.Framework.Entities;
 using GALREVAN.Framework.Entities.Metadata;
-using GALREVAN.Framework.Exceptions;
 using GALREVAN.SearchService.Common;
 using GALREVAN.SearchService.Entities;
 

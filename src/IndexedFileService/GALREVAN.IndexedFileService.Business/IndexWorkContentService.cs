@@ -5,13 +5,9 @@ using GALREVAN.SearchService.Common;
 using GALREVAN.SearchService.Entities;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Common.Exceptions;
-using GALREVAN.Framework.Common.Extensions;
 using GALREVAN.Framework.ElasticSearch;
 using GALREVAN.Framework.ElasticSearch.Configs;
-using GALREVAN.Framework.Models;
 using GALREVAN.FileManagementService.Business;
-using GALREVAN.FileManagementService.Common.Exceptions;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Models;
 using GALREVAN.Metadata.Models;
@@ -132,7 +128,7 @@ namespace GALREVAN.IndexedFileService.Business
             {
                 q &= new TermQuery
                 {
-                    Field = Infer.Field<SearchDocumentResponseModel>(x => x.AdditionProperties[nameof(NodeContentEntity.FkNodeId)].Suffix("keyword")),
+                    Field = Infer.Field<SearchDocumentResponseModel>(x => x.AdditionProperties[nameof(WorkContentEntity.FkNodeId)].Suffix("keyword")),
                     Value = query.NodeId.Value
                 };
             }
@@ -144,7 +140,7 @@ namespace GALREVAN.IndexedFileService.Business
                 {
                     nodeQueries.Add(new TermQuery
                     {
-                        Field = Infer.Field<SearchDocumentResponseModel>(x => x.AdditionProperties[nameof(NodeContentEntity.FkNodeId)].Suffix("keyword")),
+                        Field = Infer.Field<SearchDocumentResponseModel>(x => x.AdditionProperties[nameof(WorkContentEntity.FkNodeId)].Suffix("keyword")),
                         Value = nodeId
                     });
                 }

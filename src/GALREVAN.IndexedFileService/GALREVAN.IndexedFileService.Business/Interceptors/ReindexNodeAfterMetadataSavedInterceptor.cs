@@ -8,10 +8,10 @@ namespace GALREVAN.FileManagementService.Business.Interceptors
 {
     public class ReindexNodeAfterMetadataSavedInterceptor : IMetadataAfterSavedInterceptor
     {
-        private readonly GALREVAN.IndexedFileService.Business.INodeMngIndexer _nodeMngIndexer;
+        private readonly GALREVAN.FileManagementService.Business.INodeMngIndexer _nodeMngIndexer;
 
         public ReindexNodeAfterMetadataSavedInterceptor(
-            GALREVAN.IndexedFileService.Business.INodeMngIndexer nodeMngIndexer)
+            GALREVAN.FileManagementService.Business.INodeMngIndexer nodeMngIndexer)
         {
             _nodeMngIndexer = nodeMngIndexer;
         }

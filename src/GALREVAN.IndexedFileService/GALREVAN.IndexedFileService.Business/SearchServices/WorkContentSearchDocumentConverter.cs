@@ -1,6 +1,5 @@
 using GALREVAN.SearchService.Business;
 using GALREVAN.SearchService.Entities;
-using GALREVAN.FileManagementService.Business.StorageProviders;
 using GALREVAN.FileManagementService.Entities;
 
 namespace GALREVAN.FileManagementService.Business.SearchServices;

@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using GALREVAN.FileManagementService.Business;
-using GALREVAN.FileManagementService.Business.Models;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Entities.Enums;
 using GALREVAN.FileManagementService.Models;
@@ -81,7 +80,7 @@ namespace GALREVAN.IndexedFileService.Business
         {
             try
             {
-                if (node.NodeTypeObj == NodeTypeEnum.FileNode)
+                if (node.NodeTypeObj == NodeTypeEnum.File)
                 {
                     var fileId = node.RelatedFileId ?? node.Id;
                     var relatedFile = await _fileRepository.FindAsync(applicationId, fileId);
@@ -179,8 +178,8 @@ namespace GALREVAN.IndexedFileService.Business
 
         private async Task IndexNodes(Guid applicationId, IEnumerable<NodeEntity> nodes, int currentPage)
         {
-            var normalNodes = nodes.Where(x => x.NodeTypeObj != NodeTypeEnum.FileNode);
-            var fileIds = nodes.Where(x => x.NodeTypeObj == NodeTypeEnum.FileNode).Select(x => x.RelatedFileId.HasValue ? x.RelatedFileId.Value : x.Id);
+            var normalNodes = nodes.Where(x => x.NodeTypeObj != NodeTypeEnum.File);
+            var fileIds = nodes.Where(x => x.NodeTypeObj == NodeTypeEnum.File).Select(x => x.RelatedFileId.HasValue ? x.RelatedFileId.Value : x.Id);
 
             // Index the normal nodes in the page.
             if (normalNodes.Any())

@@ -1,13 +1,13 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using GALREVAN.FileManagementService.Business;
-using GALREVAN.FileManagementService.Business.Implementation.Interceptors;
 using GALREVAN.FileManagementService.Business.Interceptors;
-using GALREVAN.FileManagementService.Business.Metadatas.Interceptors;
 using GALREVAN.FileManagementService.Business.Nodes.Interceptors;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.IndexedFileService.Business.SearchServices;
 using GALREVAN.SearchService.Business;
+using GALREVAN.FileManagementService.Business.Nodes;
+using GALREVAN.FileManagementService.Business.SearchServices;
 
 namespace GALREVAN.IndexedFileService.Business;
 
@@ -19,6 +19,7 @@ public static class ServiceCollectionExtensions
         services.RegisterFileManagementComponents(configuration);
         services.RegisterSearchComponents(configuration);
         services.AddSingleton<INodeEsQueryHepper, NodeEsQueryHepper>();
+        services.AddScoped<ESSearchService, ESSearchServiceEx>();
 
         //register builders, converters, getter, indexer
         
@@ -31,7 +32,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<ISearchDocumentConverter<NodeEntity>,
             NodeSearchDocumentConverter>();
         services.AddScoped<ISearchDocumentConverter<FileEntity>,
-            FileSearchDocumentConverter>();
+            GALREVAN.FileManagementService.Business.SearchServices.FileSearchDocumentConverter>();
         services.AddScoped<ISearchDocumentConverter<WorkContentEntity>,
             WorkContentSearchDocumentConverter>();
         services.AddScoped<ISearchDocumentConverter<object>,

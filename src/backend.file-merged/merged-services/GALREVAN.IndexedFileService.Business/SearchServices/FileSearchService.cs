@@ -1,9 +1,8 @@
 using Microsoft.Extensions.Logging;
 using Nest;
+using Elasticsearch.Net;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
-using GALREVAN.FileManagementService.Business.FolderDomains;
-using GALREVAN.FileManagementService.Business.StorageProviders;
 using GALREVAN.FileManagementService.Common;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Models;

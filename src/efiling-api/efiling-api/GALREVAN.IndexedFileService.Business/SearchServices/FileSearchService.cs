@@ -3,10 +3,10 @@ using GALREVAN.SearchService.Entities;
 using GALREVAN.FileManagementService.Models;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.Framework.Common;
-using GALREVAN.Framework.Models;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.ElasticSearch;
 using GALREVAN.Framework.Entities;
+using GALREVAN.FileManagementService.Business.SearchServices;
 
 namespace GALREVAN.IndexedFileService.Business.SearchServices;
 

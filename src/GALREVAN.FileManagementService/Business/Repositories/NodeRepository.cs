@@ -1,0 +1,79 @@
+using GALREVAN.FileManagementService.Entities;
+using GALREVAN.FileManagementService.Entities.Enums;
+using GALREVAN.FileManagementService.Models;
+using GALREVAN.Framework.Common;
+using Microsoft.EntityFrameworkCore;
+
+namespace GALREVAN.FileManagementService.Business
+{
+    public interface INodeRepository
+    {
+        Task<NodeEntity> FindAsync(Guid applicationId, Guid id, bool includeDeleted = false);
+
+        /// <summary>Counts what <see cref="ListAllAsync"/> pages through for the indexer, deleted rows included.</summary>
+        Task<int> GetCountAsync(Guid applicationId, NodeQueryModel query);
+
+        Task<IEnumerable<NodeEntity>> ListAllAsync(Guid applicationId, NodeQueryModel query, bool includeDeleted);
+
+        Task<Pagination<NodeEntity>> GetAllAsync(Guid applicationId, NodeQueryModel query);
+
+        Task<IEnumerable<NodeEntity>> ListByIdsAsync(Guid applicationId, IEnumerable<Guid> ids);
+
+        Task<IEnumerable<NodeEntity>> SaveAsync(Guid applicationId, IEnumerable<NodeEntity> nodes);
+    }
+
+    public class NodeRepository : NodeBaseRepository<NodeEntity>, INodeRepository
+    {
+        public NodeRepository(FileManagementDbContext dbContext) : base(dbContext)
+        {
+        }
+
+        public virtual async Task<int> GetCountAsync(Guid applicationId, NodeQueryModel query)
+        {
+            return await (await FilterAsync(Query(applicationId, true), query)).CountAsync();
+        }
+
+        public virtual async Task<IEnumerable<NodeEntity>> ListAllAsync(Guid applicationId, NodeQueryModel query, bool includeDeleted)
+        {
+            return await Page(await FilterAsync(Query(applicationId, includeDeleted), query), query).ToListAsync();
+        }
+
+        public virtual async Task<Pagination<NodeEntity>> GetAllAsync(Guid applicationId, NodeQueryModel query)
+        {
+            return await GetPageAsync(await FilterAsync(Query(applicationId, false), query), query);
+        }
+
+        /// <summary>
+        /// Id/ListId; ParentId: its children, or all its descendants with GetRecursive; IncludeFile false leaves out
+        /// file nodes.
+        /// </summary>
+        protected virtual async Task<IQueryable<NodeEntity>> FilterAsync(IQueryable<NodeEntity> nodes, NodeQueryModel query)
+        {
+            nodes = Filter(nodes, query);
+            if (query.ParentId != null && query.ParentId != Guid.Empty)
+            {
+                var parentIds = new List<Guid> { query.ParentId.Value };
+                if (query.GetRecursive == true)
+                {
+                    var level = parentIds;
+                    while (level.Any())
+                    {
+                        level = await _dbContext.Nodes.Where(x => x.ParentId != null && level.Contains(x.ParentId.Value))
+                            .Select(x => x.Id).Where(x => !parentIds.Contains(x)).ToListAsync();
+                        parentIds.AddRange(level);
+                    }
+                }
+
+                nodes = nodes.Where(x => x.ParentId != null && parentIds.Contains(x.ParentId.Value));
+            }
+
+            if (!query.IncludeFile)
+            {
+                var fileNodeType = NodeTypeEnum.File.ToString();
+                nodes = nodes.Where(x => x.NodeType != fileNodeType);
+            }
+
+            return nodes;
+        }
+    }
+}

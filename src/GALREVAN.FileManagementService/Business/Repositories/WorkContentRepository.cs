@@ -1,0 +1,54 @@
+using GALREVAN.FileManagementService.Entities;
+using GALREVAN.FileManagementService.Models;
+using GALREVAN.Framework.Common;
+using Microsoft.EntityFrameworkCore;
+
+namespace GALREVAN.FileManagementService.Business
+{
+    public interface IWorkContentRepository
+    {
+        Task<WorkContentEntity> FindAsync(Guid applicationId, Guid id);
+
+        Task<IEnumerable<WorkContentEntity>> ListAllAsync(Guid applicationId, WorkContentQueryModel query, bool includeDeleted);
+
+        Task<Pagination<WorkContentEntity>> GetAllAsync(Guid applicationId, WorkContentQueryModel query);
+
+        Task<IEnumerable<WorkContentEntity>> ListByIdsAsync(Guid applicationId, IEnumerable<Guid> ids);
+
+        Task<IEnumerable<WorkContentEntity>> SaveAsync(Guid applicationId, IEnumerable<WorkContentEntity> workContents);
+    }
+
+    public class WorkContentRepository : NodeBaseRepository<WorkContentEntity>, IWorkContentRepository
+    {
+        public WorkContentRepository(FileManagementDbContext dbContext) : base(dbContext)
+        {
+        }
+
+        public virtual async Task<IEnumerable<WorkContentEntity>> ListAllAsync(Guid applicationId, WorkContentQueryModel query, bool includeDeleted)
+        {
+            return await Page(Filter(Query(applicationId, includeDeleted), query), query).ToListAsync();
+        }
+
+        public virtual Task<Pagination<WorkContentEntity>> GetAllAsync(Guid applicationId, WorkContentQueryModel query)
+        {
+            return GetPageAsync(Filter(Query(applicationId, false), query), query);
+        }
+
+        /// <summary>Id/ListId, and the node (NodeId, ListNodeId) the work contents belong to.</summary>
+        protected virtual IQueryable<WorkContentEntity> Filter(IQueryable<WorkContentEntity> items, WorkContentQueryModel query)
+        {
+            items = base.Filter(items, query);
+            if (query.NodeId.HasValue)
+            {
+                items = items.Where(x => x.FkNodeId == query.NodeId.Value);
+            }
+
+            if (query.ListNodeId != null && query.ListNodeId.Any())
+            {
+                items = items.Where(x => x.FkNodeId != null && query.ListNodeId.Contains(x.FkNodeId.Value));
+            }
+
+            return items;
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace GALREVAN.FileManagementService.Entities.Enums
+{
+    public enum NodeTypeEnum
+    {
+        Folder,
+        File
+    }
+}

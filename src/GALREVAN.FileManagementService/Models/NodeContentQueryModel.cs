@@ -1,0 +1,8 @@
+using GALREVAN.Framework.Common;
+
+namespace GALREVAN.FileManagementService.Models
+{
+    public class NodeContentQueryModel : PaginationRequest
+    {
+    }
+}

@@ -1,0 +1,16 @@
+namespace GALREVAN.Framework.Entities.Enums
+{
+    public static class ObjectType
+    {
+        public const string USER = "USER";
+
+        public const string ROLE = "ROLE";
+    }
+
+    public static class AccessType
+    {
+        public const string Editable = "Editable";
+
+        public const string Manage = "Manage";
+    }
+}

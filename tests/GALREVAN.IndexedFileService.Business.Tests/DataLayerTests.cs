@@ -1,0 +1,221 @@
+using GALREVAN.FileManagementService.Business;
+using GALREVAN.FileManagementService.Business.Interceptors;
+using GALREVAN.FileManagementService.Business.Nodes.Interceptors;
+using GALREVAN.FileManagementService.Entities;
+using GALREVAN.FileManagementService.Entities.Enums;
+using GALREVAN.FileManagementService.Models;
+using GALREVAN.Framework.Business;
+using GALREVAN.Framework.Common;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Xunit;
+
+namespace GALREVAN.IndexedFileService.Business.Tests;
+
+[Collection(nameof(TestHost))]
+public class DataLayerTests
+{
+    private readonly TestHost _host;
+    private readonly Guid _appId = Guid.NewGuid();
+
+    public DataLayerTests(TestHost host)
+    {
+        _host = host;
+    }
+
+    [Fact]
+    public async Task NodeRepository_filters_by_parent_file_and_deletion_and_pages_sorted()
+    {
+        using var scope = _host.Host.Services.CreateScope();
+        var repository = scope.ServiceProvider.GetRequiredService<INodeRepository>();
+        var root = Node("Root");
+        var folder = Node("B-folder", root.Id);
+        var file = Node("A-file", root.Id, NodeTypeEnum.File);
+        var child = Node("C", folder.Id);
+        var deleted = Node("D", root.Id);
+        deleted.IsDeleted = true;
+        await repository.SaveAsync(_appId, new[] { root, folder, file, child, deleted });
+        await repository.SaveAsync(Guid.NewGuid(), new[] { Node("Other application", root.Id) });
+
+        Assert.Equal(new[] { "A-file", "B-folder" }, await NamesAsync(new NodeQueryModel { ParentId = root.Id, IncludeFile = true }));
+        Assert.Equal(new[] { "B-folder" }, await NamesAsync(new NodeQueryModel { ParentId = root.Id }));
+        Assert.Equal(new[] { "A-file", "B-folder", "C" }, await NamesAsync(new NodeQueryModel { ParentId = root.Id, GetRecursive = true, IncludeFile = true }));
+
+        var withDeleted = await repository.ListAllAsync(_appId, new NodeQueryModel { ParentId = root.Id, IncludeFile = true, Sort = "Name" }, true);
+        Assert.Equal(new[] { "A-file", "B-folder", "D" }, withDeleted.Select(x => x.Name));
+        Assert.Equal(3, await repository.GetCountAsync(_appId, new NodeQueryModel { ParentId = root.Id, IncludeFile = true }));
+        Assert.Null(await repository.FindAsync(_appId, deleted.Id));
+        Assert.True((await repository.FindAsync(_appId, deleted.Id, true)).IsDeleted);
+
+        var page = await repository.GetAllAsync(_appId, new NodeQueryModel { IncludeFile = true, Sort = "-Name", PageSize = 3, CurrentPage = 2 });
+        Assert.Equal(new[] { "A-file" }, page.Content.Select(x => x.Name));
+        Assert.Equal((4, 2, 2), (page.TotalRecords, page.TotalPages, page.CurrentPage));
+
+        async Task<IEnumerable<string>> NamesAsync(NodeQueryModel query)
+        {
+            query.Sort = "Name";
+            return (await repository.GetAllAsync(_appId, query)).Content.Select(x => x.Name);
+        }
+    }
+
+    [Fact]
+    public async Task FileRepository_lists_the_given_ids_and_pages()
+    {
+        using var scope = _host.Host.Services.CreateScope();
+        var repository = scope.ServiceProvider.GetRequiredService<IFileRepository>();
+        var files = Enumerable.Range(1, 3).Select(i => new FileEntity { Name = "file" + i }).ToList();
+        await repository.SaveAsync(_appId, files);
+
+        var listed = await repository.ListByIdsAsync(_appId, new[] { files[0].Id, files[2].Id, Guid.NewGuid() });
+        Assert.Equal(new[] { "file1", "file3" }, listed.Select(x => x.Name).OrderBy(x => x));
+
+        var page = await repository.GetAllAsync(_appId, new FileQueryModel { PageSize = 2, CurrentPage = 2, Sort = "Name" });
+        Assert.Equal(new[] { "file3" }, page.Content.Select(x => x.Name));
+        Assert.Equal((3, 2), (page.TotalRecords, page.TotalPages));
+    }
+
+    [Fact]
+    public async Task NodeService_runs_the_interceptors_in_order_and_deletes_softly()
+    {
+        var recorder = new List<string>();
+        using var host = _host.BuildHost(new(), services =>
+        {
+            services.AddScoped<INodeAfterSavedInterceptor>(_ => new RecordingInterceptor(recorder, "after-saved-2", 2));
+            services.AddScoped<INodeAfterSavedInterceptor>(_ => new RecordingInterceptor(recorder, "after-saved-1", 1));
+            services.AddScoped<INodeBeforeSavedInterceptor>(_ => new RecordingInterceptor(recorder, "before-saved", 5));
+            services.AddScoped<INodeBeforeDeletedInterceptor>(_ => new RecordingInterceptor(recorder, "before-deleted", 0));
+            services.AddScoped<INodeAfterDeletedInterceptor>(_ => new RecordingInterceptor(recorder, "after-deleted", 0));
+        });
+        using var scope = host.Services.CreateScope();
+        var nodeService = scope.ServiceProvider.GetRequiredService<INodeService>();
+
+        var node = await nodeService.SaveAsync(_appId, new NodeEntity { Name = "first" }, new RequestUser());
+        await nodeService.SaveAsync(_appId, new NodeEntity { Id = node.Id, Name = "second" }, new RequestUser());
+        Assert.Equal(new[]
+        {
+            "before-saved:-:first", "after-saved-1:-:first", "after-saved-2:-:first",
+            "before-saved:first:second", "after-saved-1:first:second", "after-saved-2:first:second"
+        }, recorder);
+
+        recorder.Clear();
+        await nodeService.DeleteAsync(_appId, node.Id, new RequestUser());
+        Assert.Equal(new[] { "before-deleted:second", "after-deleted:second" }, recorder);
+        var repository = scope.ServiceProvider.GetRequiredService<INodeRepository>();
+        Assert.Null(await repository.FindAsync(_appId, node.Id));
+        Assert.True((await repository.FindAsync(_appId, node.Id, true)).IsDeleted);
+        await TestHost.WaitForJobsAsync();
+    }
+
+    [Fact]
+    public async Task NodeService_stores_keywords_content_and_searchable_flag()
+    {
+        using var scope = _host.Host.Services.CreateScope();
+        var nodeService = scope.ServiceProvider.GetRequiredService<INodeService>();
+        var repository = scope.ServiceProvider.GetRequiredService<INodeRepository>();
+        var nodes = (await repository.SaveAsync(_appId, new[] { Node("one"), Node("two") })).ToList();
+
+        await nodeService.SaveKeywordsAsync(_appId, nodes[0].Id, "alpha beta", new RequestUser());
+        await nodeService.SaveContentAsync(_appId, nodes[0].Id, "the content", new RequestUser());
+        var count = await nodeService.SaveIsSearchableAsync(_appId, nodes.Select(x => x.Id).ToList(), true, new RequestUser());
+
+        var stored = await repository.FindAsync(_appId, nodes[0].Id);
+        Assert.Equal(("alpha beta", "the content", true), (stored.Keywords, stored.Content, stored.IsSearchable));
+        Assert.Equal(2, count);
+        Assert.True((await repository.FindAsync(_appId, nodes[1].Id)).IsSearchable);
+        Assert.Null(await nodeService.SaveKeywordsAsync(_appId, Guid.NewGuid(), "none", new RequestUser()));
+    }
+
+    [Fact]
+    public async Task WorkContentService_saves_lists_by_node_and_deletes()
+    {
+        using var scope = _host.Host.Services.CreateScope();
+        var service = scope.ServiceProvider.GetRequiredService<IWorkContentService>();
+        var nodeId = Guid.NewGuid();
+        var actorId = Guid.NewGuid();
+        var saved = (await service.SaveAsync(_appId, new[]
+        {
+            new WorkContentEntity { Name = "task 1", FkNodeId = nodeId },
+            new WorkContentEntity { Name = "task 2", FkNodeId = nodeId },
+            new WorkContentEntity { Name = "elsewhere", FkNodeId = Guid.NewGuid() }
+        }, actorId)).ToList();
+        Assert.All(saved, x => Assert.Equal(actorId, x.CreatedByUserId));
+
+        var page = await service.GetAllAsync(_appId, new WorkContentQueryModel { NodeId = nodeId, Sort = "Name" });
+        Assert.Equal(new[] { "task 1", "task 2" }, page.Content.Select(x => x.Name));
+
+        await service.DeleteAsync(_appId, saved[0].Id, actorId);
+        var ids = await service.ListIdObjectsAsync(_appId, new WorkContentQueryModel { ListNodeId = new List<Guid> { nodeId } });
+        Assert.Equal(new[] { saved[1].Id }, ids.Select(x => x.Id));
+        await TestHost.WaitForJobsAsync();
+    }
+
+    [Fact]
+    public async Task MetadataService_stores_the_field_in_the_node_and_calls_the_interceptors()
+    {
+        var recorder = new List<string>();
+        using var host = _host.BuildHost(new(), services =>
+            services.AddScoped<IMetadataAfterSavedInterceptor>(_ => new RecordingInterceptor(recorder, "metadata", 0)));
+        using var scope = host.Services.CreateScope();
+        var repository = scope.ServiceProvider.GetRequiredService<INodeRepository>();
+        var node = (await repository.SaveAsync(_appId, new[] { Node("contract") })).Single();
+
+        var service = scope.ServiceProvider.GetRequiredService<IMetadataService>();
+        await service.SaveAsync(_appId, new MetadataEntity { NodeId = node.Id, FieldName = "Status", FieldValues = "draft" }, new RequestUser());
+        await service.SaveAsync(_appId, new MetadataEntity { NodeId = node.Id, FieldName = "Status", FieldValues = "signed" }, new RequestUser());
+
+        var field = Assert.Single((await repository.FindAsync(_appId, node.Id)).MetadataObj);
+        Assert.Equal(("Status", "signed"), (field.FieldName, field.FieldValues));
+        Assert.Equal(new[] { "metadata:Status=draft", $"metadata:{node.Id}", "metadata:Status=signed", $"metadata:{node.Id}" }, recorder);
+    }
+
+    [Fact]
+    public void RemoveVietnameseSign_gives_the_ascii_letters()
+    {
+        Assert.Equal("Bao cao tai chinh Da Nang nam 2024", Utils.RemoveVietnameseSign("Báo cáo tài chính Đà Nẵng năm 2024"));
+    }
+
+    private static NodeEntity Node(string name, Guid? parentId = null, NodeTypeEnum type = NodeTypeEnum.Folder)
+    {
+        return new NodeEntity { Id = Guid.NewGuid(), Name = name, ParentId = parentId, NodeTypeObj = type };
+    }
+
+    private class RecordingInterceptor : INodeBeforeSavedInterceptor, INodeAfterSavedInterceptor,
+        INodeBeforeDeletedInterceptor, INodeAfterDeletedInterceptor, IMetadataAfterSavedInterceptor
+    {
+        private readonly List<string> _recorder;
+        private readonly string _name;
+
+        public RecordingInterceptor(List<string> recorder, string name, int order)
+        {
+            _recorder = recorder;
+            _name = name;
+            Order = order;
+        }
+
+        public int Order { get; set; }
+
+        public Task Intercept(Guid applicationId, NodeEntity oldNodeEntity, NodeEntity updatedNodeEntity, RequestUser actor)
+        {
+            _recorder.Add($"{_name}:{oldNodeEntity?.Name ?? "-"}:{updatedNodeEntity.Name}");
+            return Task.CompletedTask;
+        }
+
+        public Task Intercept(Guid applicationId, NodeEntity node, RequestUser actor)
+        {
+            _recorder.Add($"{_name}:{node.Name}");
+            return Task.CompletedTask;
+        }
+
+        public Task Intercept(Guid applicationId, MetadataEntity updatedMetadataEntity, RequestUser actor)
+        {
+            _recorder.Add($"{_name}:{updatedMetadataEntity.FieldName}={updatedMetadataEntity.FieldValues}");
+            return Task.CompletedTask;
+        }
+
+        public Task Intercept(Guid applicationId, IEnumerable<Guid> changedNodeIds, RequestUser actor)
+        {
+            _recorder.Add($"{_name}:{string.Join(",", changedNodeIds)}");
+            return Task.CompletedTask;
+        }
+    }
+}
