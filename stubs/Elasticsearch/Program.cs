@@ -374,8 +374,9 @@ internal static class Query
     {
         var field = Field(body, out var options);
         var text = options is JsonObject o ? o["query"] : options;
-        var words = Tokens(Text(text));
-        var fieldWords = Values(source, field).SelectMany(x => Tokens(Text(x))).ToHashSet();
+        var exact = field.EndsWith(".keyword");
+        var words = exact ? new List<string> { Text(text) } : Tokens(Text(text));
+        var fieldWords = Values(source, field).SelectMany(x => exact ? new List<string> { Text(x) } : Tokens(Text(x))).ToHashSet();
         var required = (options as JsonObject)?["operator"]?.ToString().ToLowerInvariant() == "and"
             ? words.Count
             : Required((options as JsonObject)?["minimum_should_match"], words.Count);

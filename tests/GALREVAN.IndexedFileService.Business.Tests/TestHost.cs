@@ -2,7 +2,10 @@ using System.Text.Json.Nodes;
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.IndexedFileService.Business;
 using Hangfire;
+using Hangfire.Client;
 using Hangfire.InMemory;
+using Hangfire.States;
+using Hangfire.Storage;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -48,6 +51,7 @@ public sealed class TestHost : IAsyncLifetime
         await _elasticsearch.StartAsync();
         ElasticsearchUrl = _elasticsearch.Urls.First();
 
+        GlobalJobFilters.Filters.Add(Jobs);
         Host = BuildHost(new Dictionary<string, string>(), services =>
         {
             services.AddHangfire(configuration => configuration.UseInMemoryStorage());
@@ -96,13 +100,44 @@ public sealed class TestHost : IAsyncLifetime
         return JsonNode.Parse(await response.Content.ReadAsStringAsync())?["_source"];
     }
 
-    /// <summary>Waits until Hangfire has no enqueued or processing job.</summary>
+    /// <summary>Waits until every job created on the host's storage has finished.</summary>
     public static async Task WaitForJobsAsync()
     {
-        var monitoring = JobStorage.Current.GetMonitoringApi();
-        for (var i = 0; i < 200 && (monitoring.EnqueuedCount("default") > 0 || monitoring.ProcessingCount() > 0); i++)
+        for (var i = 0; i < 200 && Jobs.Finished < Jobs.Created; i++)
         {
             await Task.Delay(50);
+        }
+    }
+
+    private static readonly JobCounter Jobs = new();
+
+    private sealed class JobCounter : IClientFilter, IApplyStateFilter
+    {
+        public int Created;
+        public int Finished;
+
+        public void OnCreating(CreatingContext context)
+        {
+        }
+
+        public void OnCreated(CreatedContext context)
+        {
+            if (context.BackgroundJob != null && context.Storage == JobStorage.Current)
+            {
+                Interlocked.Increment(ref Created);
+            }
+        }
+
+        public void OnStateApplied(ApplyStateContext context, IWriteOnlyTransaction transaction)
+        {
+            if (context.NewState.IsFinal && context.Storage == JobStorage.Current)
+            {
+                Interlocked.Increment(ref Finished);
+            }
+        }
+
+        public void OnStateUnapplied(ApplyStateContext context, IWriteOnlyTransaction transaction)
+        {
         }
     }
 

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations.Schema;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using GALREVAN.FileManagementService.Entities.Enums;
 using GALREVAN.Framework.Entities;
@@ -12,6 +13,8 @@ namespace GALREVAN.FileManagementService.Entities
     /// </summary>
     public class NodeBase : BaseIdEntity
     {
+        private static readonly JsonSerializerOptions JsonOptions = new() { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
         public string Name { get; set; }
 
         public string Code { get; set; }
@@ -99,12 +102,12 @@ namespace GALREVAN.FileManagementService.Entities
 
         protected static T FromJson<T>(string json)
         {
-            return string.IsNullOrEmpty(json) ? default : JsonSerializer.Deserialize<T>(json);
+            return string.IsNullOrEmpty(json) ? default : JsonSerializer.Deserialize<T>(json, JsonOptions);
         }
 
         protected static string ToJson<T>(T value)
         {
-            return value == null ? null : JsonSerializer.Serialize(value);
+            return value == null ? null : JsonSerializer.Serialize(value, JsonOptions);
         }
     }
 }

@@ -203,6 +203,7 @@ namespace GALREVAN.SearchService.Common
             return new BoolQuery
             {
                 Must = must,
+                MinimumShouldMatch = 1,
                 Should = objectIds.Select(objectId => (QueryContainer)new TermQuery
                 {
                     Field = Infer.Field<SearchDocument>(x => x.ACLObject.ACLItems.Suffix(nameof(ACLItem.objectId)).Suffix("keyword")),

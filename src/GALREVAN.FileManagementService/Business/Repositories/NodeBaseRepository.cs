@@ -28,10 +28,12 @@ namespace GALREVAN.FileManagementService.Business
             return Query(applicationId, includeDeleted).FirstOrDefaultAsync(x => x.Id == id);
         }
 
+        /// <summary>The stored entities of the given ids, in the order of the ids.</summary>
         public virtual async Task<IEnumerable<T>> ListByIdsAsync(Guid applicationId, IEnumerable<Guid> ids)
         {
             var idList = ids.ToList();
-            return await Query(applicationId, false).Where(x => idList.Contains(x.Id)).ToListAsync();
+            var entities = await Query(applicationId, false).Where(x => idList.Contains(x.Id)).ToListAsync();
+            return entities.OrderBy(x => idList.IndexOf(x.Id)).ToList();
         }
 
         /// <summary>
