@@ -49,6 +49,10 @@ public class IndexingTests
 
         await scope.ServiceProvider.GetRequiredService<ISearchIndexer>().Index(_appId.ToString());
 
+        var search = await _host.Http.PostAsync($"{_host.ElasticsearchUrl}/{TestHost.IndexName}/_search", new StringContent(
+            $"{{\"query\":{{\"term\":{{\"applicationId.keyword\":\"{_appId}\"}}}}}}", System.Text.Encoding.UTF8, "application/json"));
+        Assert.Equal(106, (int)JsonNode.Parse(await search.Content.ReadAsStringAsync())["hits"]["total"]["value"]);
+
         var folder = await _host.GetDocumentAsync(folders.Last().Id);
         Assert.Equal(("NodeEntity", "folder 104", "NodeEntity"), ((string)folder["originalType"], (string)folder["title"], (string)folder["objectType"]));
         Assert.Equal(root.Id.ToString(), (string)folder["parentIds"][0]);
