@@ -12,23 +12,10 @@ using Xunit;
 namespace GALREVAN.IndexedFileService.Business.Tests;
 
 [Collection(nameof(TestHost))]
-public class BackgroundReindexTests : IDisposable
+public class BackgroundReindexTests : HostTest
 {
-    private readonly TestHost _host;
-    private readonly Guid _appId = Guid.NewGuid();
-    private readonly IServiceScope _scope;
-
-    public BackgroundReindexTests(TestHost host)
+    public BackgroundReindexTests(TestHost host) : base(host)
     {
-        _host = host;
-        _scope = host.Host.Services.CreateScope();
-    }
-
-    private IServiceProvider Services => _scope.ServiceProvider;
-
-    public void Dispose()
-    {
-        _scope.Dispose();
     }
 
     [Fact]

@@ -13,21 +13,16 @@ using Xunit;
 namespace GALREVAN.IndexedFileService.Business.Tests;
 
 [Collection(nameof(TestHost))]
-public class DataLayerTests
+public class DataLayerTests : HostTest
 {
-    private readonly TestHost _host;
-    private readonly Guid _appId = Guid.NewGuid();
-
-    public DataLayerTests(TestHost host)
+    public DataLayerTests(TestHost host) : base(host)
     {
-        _host = host;
     }
 
     [Fact]
     public async Task NodeRepository_filters_by_parent_file_and_deletion_and_pages_sorted()
     {
-        using var scope = _host.Host.Services.CreateScope();
-        var repository = scope.ServiceProvider.GetRequiredService<INodeRepository>();
+        var repository = Services.GetRequiredService<INodeRepository>();
         var root = Node("Root");
         var folder = Node("B-folder", root.Id);
         var file = Node("A-file", root.Id, NodeTypeEnum.File);
@@ -61,8 +56,7 @@ public class DataLayerTests
     [Fact]
     public async Task FileRepository_lists_the_given_ids_and_pages()
     {
-        using var scope = _host.Host.Services.CreateScope();
-        var repository = scope.ServiceProvider.GetRequiredService<IFileRepository>();
+        var repository = Services.GetRequiredService<IFileRepository>();
         var files = Enumerable.Range(1, 3).Select(i => new FileEntity { Name = "file" + i }).ToList();
         await repository.SaveAsync(_appId, files);
 
@@ -109,9 +103,8 @@ public class DataLayerTests
     [Fact]
     public async Task NodeService_stores_keywords_content_and_searchable_flag()
     {
-        using var scope = _host.Host.Services.CreateScope();
-        var nodeService = scope.ServiceProvider.GetRequiredService<INodeService>();
-        var repository = scope.ServiceProvider.GetRequiredService<INodeRepository>();
+        var nodeService = Services.GetRequiredService<INodeService>();
+        var repository = Services.GetRequiredService<INodeRepository>();
         var nodes = (await repository.SaveAsync(_appId, new[] { Node("one"), Node("two") })).ToList();
 
         await nodeService.SaveKeywordsAsync(_appId, nodes[0].Id, "alpha beta", new RequestUser());
@@ -128,8 +121,7 @@ public class DataLayerTests
     [Fact]
     public async Task WorkContentService_saves_lists_by_node_and_deletes()
     {
-        using var scope = _host.Host.Services.CreateScope();
-        var service = scope.ServiceProvider.GetRequiredService<IWorkContentService>();
+        var service = Services.GetRequiredService<IWorkContentService>();
         var nodeId = Guid.NewGuid();
         var actorId = Guid.NewGuid();
         var saved = (await service.SaveAsync(_appId, new[]

@@ -17,23 +17,10 @@ using Xunit;
 namespace GALREVAN.IndexedFileService.Business.Tests;
 
 [Collection(nameof(TestHost))]
-public class FileAndWorkContentSearchTests : IDisposable
+public class FileAndWorkContentSearchTests : HostTest
 {
-    private readonly TestHost _host;
-    private readonly Guid _appId = Guid.NewGuid();
-    private readonly IServiceScope _scope;
-
-    public FileAndWorkContentSearchTests(TestHost host)
+    public FileAndWorkContentSearchTests(TestHost host) : base(host)
     {
-        _host = host;
-        _scope = host.Host.Services.CreateScope();
-    }
-
-    private IServiceProvider Services => _scope.ServiceProvider;
-
-    public void Dispose()
-    {
-        _scope.Dispose();
     }
 
     [Fact]

@@ -11,30 +11,24 @@ using Xunit;
 namespace GALREVAN.IndexedFileService.Business.Tests;
 
 [Collection(nameof(TestHost))]
-public class IndexingTests
+public class IndexingTests : HostTest
 {
-    private readonly TestHost _host;
-    private readonly Guid _appId = Guid.NewGuid();
-
-    public IndexingTests(TestHost host)
+    public IndexingTests(TestHost host) : base(host)
     {
-        _host = host;
     }
 
     [Fact]
     public void Every_registered_service_resolves_from_a_scope()
     {
-        using var scope = _host.Host.Services.CreateScope();
         foreach (var descriptor in _host.Registered.Where(x => !x.ServiceType.IsGenericTypeDefinition))
         {
-            Assert.NotNull(scope.ServiceProvider.GetRequiredService(descriptor.ServiceType));
+            Assert.NotNull(Services.GetRequiredService(descriptor.ServiceType));
         }
     }
 
     [Fact]
     public async Task Full_reindex_indexes_folders_as_nodes_and_file_nodes_as_their_files()
     {
-        using var scope = _host.Host.Services.CreateScope();
         var root = new NodeEntity { Id = Guid.NewGuid(), Name = "Hồ sơ" };
         var folders = Enumerable.Range(1, 104).Select(i => new NodeEntity { Name = "folder " + i, ParentId = root.Id }).ToList();
         var file = new FileEntity
@@ -44,10 +38,10 @@ public class IndexingTests
         };
         var fileNode = new NodeEntity { Name = "Hợp đồng.pdf", ParentId = root.Id, NodeTypeObj = NodeTypeEnum.File, RelatedFileId = file.Id };
         var looseFile = new FileEntity { Id = Guid.NewGuid(), Name = "loose.txt" };
-        await scope.ServiceProvider.GetRequiredService<INodeRepository>().SaveAsync(_appId, folders.Prepend(root).Append(fileNode));
-        await scope.ServiceProvider.GetRequiredService<IFileRepository>().SaveAsync(_appId, new[] { file, looseFile });
+        await Services.GetRequiredService<INodeRepository>().SaveAsync(_appId, folders.Prepend(root).Append(fileNode));
+        await Services.GetRequiredService<IFileRepository>().SaveAsync(_appId, new[] { file, looseFile });
 
-        await scope.ServiceProvider.GetRequiredService<ISearchIndexer>().Index(_appId.ToString());
+        await Services.GetRequiredService<ISearchIndexer>().Index(_appId.ToString());
 
         var search = await _host.Http.PostAsync($"{_host.ElasticsearchUrl}/{TestHost.IndexName}/_search", new StringContent(
             $"{{\"query\":{{\"term\":{{\"applicationId.keyword\":\"{_appId}\"}}}}}}", System.Text.Encoding.UTF8, "application/json"));
@@ -67,12 +61,12 @@ public class IndexingTests
         Assert.Null(await _host.GetDocumentAsync(fileNode.Id));
         Assert.Null(await _host.GetDocumentAsync(looseFile.Id));
 
-        await scope.ServiceProvider.GetRequiredService<INodeMngIndexer>().IndexFiles(_appId);
+        await Services.GetRequiredService<INodeMngIndexer>().IndexFiles(_appId);
         Assert.Equal("loose.txt", (string)(await _host.GetDocumentAsync(looseFile.Id))["title"]);
 
         await _host.Http.DeleteAsync($"{_host.ElasticsearchUrl}/{TestHost.IndexName}/_doc/{folders.Last().Id}");
         await _host.Http.DeleteAsync($"{_host.ElasticsearchUrl}/{TestHost.IndexName}/_doc/{file.Id}");
-        await ActivatorUtilities.CreateInstance<FileMngIndexer>(scope.ServiceProvider).IndexNodes(_appId);
+        await ActivatorUtilities.CreateInstance<FileMngIndexer>(Services).IndexNodes(_appId);
         Assert.True(JsonNode.DeepEquals(folder, await _host.GetDocumentAsync(folders.Last().Id)));
         Assert.True(JsonNode.DeepEquals(fileDocument, await _host.GetDocumentAsync(file.Id)));
     }
@@ -80,10 +74,9 @@ public class IndexingTests
     [Fact]
     public async Task One_node_is_indexed_by_id_entity_or_ids_and_deleted_from_the_index()
     {
-        using var scope = _host.Host.Services.CreateScope();
-        var nodes = (await scope.ServiceProvider.GetRequiredService<INodeRepository>()
+        var nodes = (await Services.GetRequiredService<INodeRepository>()
             .SaveAsync(_appId, new[] { new NodeEntity { Name = "one" }, new NodeEntity { Name = "two" }, new NodeEntity { Name = "three" } })).ToList();
-        var indexer = scope.ServiceProvider.GetRequiredService<INodeMngIndexer>();
+        var indexer = Services.GetRequiredService<INodeMngIndexer>();
 
         await indexer.IndexNode(_appId, nodes[0].Id);
         await indexer.IndexNode(_appId, nodes[1]);
@@ -98,11 +91,10 @@ public class IndexingTests
     [Fact]
     public async Task The_converter_reloads_the_item_and_keeps_the_given_one_when_none_is_stored()
     {
-        using var scope = _host.Host.Services.CreateScope();
-        var stored = (await scope.ServiceProvider.GetRequiredService<INodeRepository>()
+        var stored = (await Services.GetRequiredService<INodeRepository>()
             .SaveAsync(_appId, new[] { new NodeEntity { Name = "stored name" } })).Single();
         var notStored = new NodeEntity { Id = Guid.NewGuid(), ApplicationId = _appId, Name = "only given" };
-        var indexer = scope.ServiceProvider.GetRequiredService<INodeMngIndexer>();
+        var indexer = Services.GetRequiredService<INodeMngIndexer>();
 
         await indexer.IndexNode(_appId, new NodeEntity { Id = stored.Id, ApplicationId = _appId, Name = "stale name" });
         await indexer.IndexNode(_appId, notStored);
@@ -115,12 +107,11 @@ public class IndexingTests
     {
         var nodeId = Guid.NewGuid();
         var paragraph = new NodeContentEntity { Id = Guid.NewGuid(), ApplicationId = _appId, NodeId = nodeId, ParagraphContent = "first paragraph" };
-        using var scope = _host.Host.Services.CreateScope();
-        var dbContext = scope.ServiceProvider.GetRequiredService<FileManagementDbContext>();
+        var dbContext = Services.GetRequiredService<FileManagementDbContext>();
         dbContext.Add(paragraph);
         await dbContext.SaveChangesAsync();
 
-        await scope.ServiceProvider.GetRequiredService<INodeContentIndexer>().IndexNodeContents(_appId);
+        await Services.GetRequiredService<INodeContentIndexer>().IndexNodeContents(_appId);
 
         var document = await _host.GetDocumentAsync(paragraph.Id);
         Assert.Equal(("node-paragraph", nodeId.ToString(), "first paragraph", "NodeContentEntity"), ((string)document["objectType"],
@@ -131,11 +122,10 @@ public class IndexingTests
     public async Task Work_contents_carry_their_node_id()
     {
         var nodeId = Guid.NewGuid();
-        using var scope = _host.Host.Services.CreateScope();
-        var contents = await scope.ServiceProvider.GetRequiredService<IWorkContentRepository>()
+        var contents = await Services.GetRequiredService<IWorkContentRepository>()
             .SaveAsync(_appId, new[] { new WorkContentEntity { Name = "review", FkNodeId = nodeId } });
 
-        await scope.ServiceProvider.GetRequiredService<INodeMngIndexer>().IndexWorkContents(_appId, contents);
+        await Services.GetRequiredService<INodeMngIndexer>().IndexWorkContents(_appId, contents);
 
         var document = await _host.GetDocumentAsync(contents.Single().Id);
         Assert.Equal(("review", nodeId.ToString()), ((string)document["title"], (string)document["additionProperties"]["FkNodeId"]));

@@ -16,23 +16,10 @@ using Xunit;
 namespace GALREVAN.IndexedFileService.Business.Tests;
 
 [Collection(nameof(TestHost))]
-public class NodeSearchTests : IDisposable
+public class NodeSearchTests : HostTest
 {
-    private readonly TestHost _host;
-    private readonly Guid _appId = Guid.NewGuid();
-    private readonly IServiceScope _scope;
-
-    public NodeSearchTests(TestHost host)
+    public NodeSearchTests(TestHost host) : base(host)
     {
-        _host = host;
-        _scope = host.Host.Services.CreateScope();
-    }
-
-    private IServiceProvider Services => _scope.ServiceProvider;
-
-    public void Dispose()
-    {
-        _scope.Dispose();
     }
 
     [Fact]

@@ -154,3 +154,24 @@ public sealed class TestHost : IAsyncLifetime
 public class TestHostCollection : ICollectionFixture<TestHost>
 {
 }
+
+/// <summary>A test in an application of its own, with a scope of the shared host.</summary>
+public abstract class HostTest : IDisposable
+{
+    protected readonly TestHost _host;
+    protected readonly Guid _appId = Guid.NewGuid();
+    private readonly IServiceScope _scope;
+
+    protected HostTest(TestHost host)
+    {
+        _host = host;
+        _scope = host.Host.Services.CreateScope();
+    }
+
+    protected IServiceProvider Services => _scope.ServiceProvider;
+
+    public void Dispose()
+    {
+        _scope.Dispose();
+    }
+}
