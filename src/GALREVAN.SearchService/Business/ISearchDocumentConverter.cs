@@ -31,14 +31,16 @@ namespace GALREVAN.SearchService.Business
 
         public virtual async Task<SearchDocumentResponseModel> ConvertAsync(T item)
         {
-            var given = _searchDocumentBuilder.Build(item);
-            if (_searchObjectGetterService != null)
+            var document = _searchDocumentBuilder.Build(item);
+            var found = _searchObjectGetterService == null
+                ? default
+                : await _searchObjectGetterService.FindSearchObjectAsync(document.ApplicationId, document.Id);
+            if (found != null)
             {
-                var found = await _searchObjectGetterService.FindSearchObjectAsync(given.ApplicationId, given.Id);
-                item = found == null ? item : found;
+                item = found;
+                document = _searchDocumentBuilder.Build(item);
             }
 
-            var document = _searchDocumentBuilder.Build(item);
             await BuildOriginal(document, item);
             await AddDocumentInfo(document, item);
             document.SearchKeyword = await BuildSearchKeyword(document, item);

@@ -37,7 +37,8 @@ namespace GALREVAN.FileManagementService.Business
         }
 
         /// <summary>
-        /// Adds the entities without a stored row (a new Id when it has none), updates the others.
+        /// Adds the entities without a stored row (a new Id when it has none), updates the others (keeping the stored
+        /// CreatedOnDate when none is given).
         /// </summary>
         public virtual async Task<IEnumerable<T>> SaveAsync(Guid applicationId, IEnumerable<T> entities)
         {
@@ -46,8 +47,11 @@ namespace GALREVAN.FileManagementService.Business
             foreach (var entity in list)
             {
                 entity.ApplicationId = applicationId;
-                if (entity.Id != Guid.Empty && await _dbContext.Set<T>().AnyAsync(x => x.Id == entity.Id))
+                var storedCreatedOnDate = await _dbContext.Set<T>().Where(x => x.Id == entity.Id)
+                    .Select(x => (DateTime?)x.CreatedOnDate).FirstOrDefaultAsync();
+                if (storedCreatedOnDate != null)
                 {
+                    entity.CreatedOnDate = entity.CreatedOnDate == default ? storedCreatedOnDate.Value : entity.CreatedOnDate;
                     entity.LastModifiedOnDate = now;
                     _dbContext.Update(entity);
                 }
