@@ -54,6 +54,7 @@ public class NodeSearchTests : HostTest
 
         Assert.Equal(new[] { "file node", "folder" }, await SearchAsync(new NodeQueryModel { ParentId = root.Id, IncludeFile = true }));
         Assert.Equal(new[] { "folder" }, await SearchAsync(new NodeQueryModel { ParentId = root.Id }));
+        Assert.Equal(new[] { "folder", "grandchild" }, await SearchAsync(new NodeQueryModel { ParentId = root.Id, GetRecursive = true }));
         Assert.Equal(new[] { "folder" }, await SearchAsync(new NodeQueryModel { Type = "Contract" }));
         Assert.Equal(new[] { "file node" }, await SearchAsync(new NodeQueryModel { NodeTypeObj = NodeTypeEnum.File, IncludeFile = true }));
     }

@@ -32,9 +32,7 @@ namespace GALREVAN.SearchService.Business
         public virtual async Task<SearchDocumentResponseModel> ConvertAsync(T item)
         {
             var document = _searchDocumentBuilder.Build(item);
-            var found = _searchObjectGetterService == null
-                ? default
-                : await _searchObjectGetterService.FindSearchObjectAsync(document.ApplicationId, document.Id);
+            var found = await FindSearchObjectAsync(document.ApplicationId, document.Id);
             if (found != null)
             {
                 item = found;
@@ -48,6 +46,11 @@ namespace GALREVAN.SearchService.Business
             await BuildMetadataContent(document, item);
             return document;
         }
+
+        /// <summary>The item of this id through the getter; default when there is no getter or no such item.</summary>
+        protected Task<T> FindSearchObjectAsync(string applicationId, string id) => _searchObjectGetterService == null
+            ? Task.FromResult<T>(default)
+            : _searchObjectGetterService.FindSearchObjectAsync(applicationId, id);
 
         protected virtual Task BuildOriginal(SearchDocumentResponseModel document, T item)
         {

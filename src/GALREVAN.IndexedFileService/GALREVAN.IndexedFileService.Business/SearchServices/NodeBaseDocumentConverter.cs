@@ -130,6 +130,12 @@ public class NodeBaseDocumentConverter<T> : DefaultSearchDocumentConverter<T>, I
             propName = nameof(item.ParentId);
             TryAddProps(props, propName, item.ParentId.ToString());
             document.ParentIds = new List<string> { item.ParentId.ToString() };
+            for (var parent = await FindSearchObjectAsync(document.ApplicationId, item.ParentId.ToString());
+                 parent?.ParentId is not null && parent.ParentId != Guid.Empty && !document.ParentIds.Contains(parent.ParentId.ToString());
+                 parent = await FindSearchObjectAsync(document.ApplicationId, parent.ParentId.ToString()))
+            {
+                document.ParentIds.Add(parent.ParentId.ToString());
+            }
         }
 
      
