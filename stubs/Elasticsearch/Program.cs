@@ -1,10 +1,11 @@
 // Stand-in for the Elasticsearch server, which no package registry serves. An in-memory ASP.NET Core app that
-// answers what NEST 7.17 sends from this library: the product check (GET /), index exists/create/get, single and bulk
-// document writes and deletes, GET by id and _search with the query kinds the library builds (bool, term, terms,
-// match, multi_match, range, exists, match_all). It is not Elasticsearch: no analyzers beyond lower-case word tokens,
-// no scoring (hits come in insertion order unless sorted), one node, nothing persisted.
+// answers what NEST 7.17 sends from this library: the product check (GET /), index exists/create/get, bulk indexing,
+// GET and DELETE by id, and _search with the query kinds the library builds (bool, term, match, multi_match, range,
+// exists). It is not Elasticsearch: no analyzers beyond lower-case word tokens, no scoring (hits come in insertion
+// order unless sorted), one node, nothing persisted.
 // Start: dotnet run --project stubs/Elasticsearch -- --urls http://127.0.0.1:9200
 using System.Globalization;
+using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 
@@ -74,12 +75,6 @@ public static class Program
             return Json(new JsonObject { ["acknowledged"] = true, ["shards_acknowledged"] = true, ["index"] = index });
         });
 
-        app.MapMethods("/{index}/_doc/{id}", new[] { "PUT", "POST" }, async (string index, string id, HttpRequest request) =>
-        {
-            var created = indices.GetOrCreate(index).Put(id, (JsonObject)await ReadJsonAsync(request));
-            return Json(WriteResult(index, id, created ? "created" : "updated"), created ? 201 : 200);
-        });
-
         app.MapGet("/{index}/_doc/{id}", (string index, string id) =>
         {
             var source = indices.Find(index)?.Get(id);
@@ -102,10 +97,9 @@ public static class Program
             return Json(WriteResult(index, id, deleted ? "deleted" : "not_found"), deleted ? 200 : 404);
         });
 
-        app.MapPost("/_bulk", (HttpRequest request) => BulkAsync(indices, null, request));
         app.MapPost("/{index}/_bulk", (string index, HttpRequest request) => BulkAsync(indices, index, request));
 
-        app.MapMethods("/{index}/_search", new[] { "GET", "POST" }, async (string index, HttpRequest request) =>
+        app.MapPost("/{index}/_search", async (string index, HttpRequest request) =>
         {
             var found = indices.Find(index);
             return found == null ? IndexNotFound(index) : Json(found.Search((JsonObject)await ReadJsonAsync(request) ?? new JsonObject(), index));
@@ -124,24 +118,14 @@ public static class Program
             var action = JsonNode.Parse(lines[i])!.AsObject().First();
             var index = action.Value?["_index"]?.GetValue<string>() ?? defaultIndex;
             var id = action.Value?["_id"]?.GetValue<string>() ?? Guid.NewGuid().ToString("N");
-            JsonObject item;
-            switch (action.Key)
+            if (action.Key != "index")
             {
-                case "index":
-                case "create":
-                    var created = indices.GetOrCreate(index).Put(id, JsonNode.Parse(lines[++i])!.AsObject());
-                    item = WriteResult(index, id, created ? "created" : "updated");
-                    item["status"] = created ? 201 : 200;
-                    break;
-                case "delete":
-                    var deleted = indices.Find(index)?.Delete(id) == true;
-                    item = WriteResult(index, id, deleted ? "deleted" : "not_found");
-                    item["status"] = deleted ? 200 : 404;
-                    break;
-                default:
-                    throw new QueryException($"Malformed action/metadata line [{i + 1}], unknown action [{action.Key}]");
+                throw new QueryException($"Malformed action/metadata line [{i + 1}], unknown action [{action.Key}]");
             }
 
+            var created = indices.GetOrCreate(index).Put(id, JsonNode.Parse(lines[++i])!.AsObject());
+            var item = WriteResult(index, id, created ? "created" : "updated");
+            item["status"] = created ? 201 : 200;
             items.Add(new JsonObject { [action.Key] = item });
         }
 
@@ -316,10 +300,8 @@ internal static class Query
         {
             var matches = kind switch
             {
-                "match_all" => true,
                 "bool" => Bool(body!.AsObject(), source),
                 "term" => Field(body, out var term) is var field && Values(source, field).Any(x => Same(x, Value(term), field.EndsWith(".keyword"))),
-                "terms" => Field(body, out var terms) is var termsField && Values(source, termsField).Any(x => terms!.AsArray().Any(t => Same(x, t, termsField.EndsWith(".keyword")))),
                 "match" => Match(body, source),
                 "multi_match" => MultiMatch(body!.AsObject(), source),
                 "range" => Range(body, source),
@@ -377,9 +359,7 @@ internal static class Query
         var exact = field.EndsWith(".keyword");
         var words = exact ? new List<string> { Text(text) } : Tokens(Text(text));
         var fieldWords = Values(source, field).SelectMany(x => exact ? new List<string> { Text(x) } : Tokens(Text(x))).ToHashSet();
-        var required = (options as JsonObject)?["operator"]?.ToString().ToLowerInvariant() == "and"
-            ? words.Count
-            : Required((options as JsonObject)?["minimum_should_match"], words.Count);
+        var required = Required((options as JsonObject)?["minimum_should_match"], words.Count);
         return words.Any() && words.Count(fieldWords.Contains) >= required;
     }
 
@@ -400,19 +380,28 @@ internal static class Query
     private static bool Range(JsonNode body, JsonObject source)
     {
         var field = Field(body, out var bounds);
+        var dates = !field.EndsWith(".keyword");
         return Values(source, field).Any(value => bounds!.AsObject().All(bound => bound.Key switch
         {
-            "gt" => Compare(value, bound.Value) > 0,
+            "gt" => Compare(value, EndOfDay(bound.Value, dates)) > 0,
             "gte" => Compare(value, bound.Value) >= 0,
             "lt" => Compare(value, bound.Value) < 0,
-            "lte" => Compare(value, bound.Value) <= 0,
+            "lte" => Compare(value, EndOfDay(bound.Value, dates)) <= 0,
             _ => true
         }));
     }
 
+    /// <summary>A date bound without a time, as gt/lte read it on a date field: the last millisecond of that day.</summary>
+    private static JsonNode EndOfDay(JsonNode bound, bool dates)
+    {
+        return dates && DateTime.TryParseExact(Text(bound), "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var day)
+            ? JsonValue.Create(day.AddDays(1).AddMilliseconds(-1).ToString("o"))
+            : bound;
+    }
+
     /// <summary>
     /// How many of <paramref name="count"/> optional clauses must match: a number, or a percent rounded down;
-    /// at least one.
+    /// at least one, at most all of them.
     /// </summary>
     private static int Required(JsonNode minimumShouldMatch, int count)
     {
@@ -421,7 +410,7 @@ internal static class Query
             ? (int)Math.Floor(count * double.Parse(text.TrimEnd('%'), CultureInfo.InvariantCulture) / 100)
             : int.Parse(text, CultureInfo.InvariantCulture);
         required = required < 0 ? count + required : required;
-        return Math.Max(required, 1);
+        return Math.Clamp(required, 1, Math.Max(count, 1));
     }
 
     private static List<JsonNode> Clauses(JsonNode node)
@@ -471,9 +460,14 @@ internal static class Query
         return node is JsonArray array ? array.SelectMany(Flatten) : new[] { node };
     }
 
+    /// <summary>
+    /// A string field without ".keyword" is text: the term is one of its lower-case tokens. Else the whole value.
+    /// </summary>
     private static bool Same(JsonNode value, JsonNode term, bool exact)
     {
-        return string.Equals(Text(value), Text(term), exact ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase);
+        return !exact && value.GetValueKind() == JsonValueKind.String
+            ? Tokens(Text(value)).Contains(Text(term))
+            : Text(value) == Text(term);
     }
 
     /// <summary>Numbers as numbers, dates as dates, else the texts.</summary>

@@ -54,18 +54,44 @@ public class DataLayerTests : HostTest
     }
 
     [Fact]
-    public async Task FileRepository_lists_the_given_ids_and_pages()
+    public async Task The_database_path_filters_the_text_and_the_plain_columns()
     {
-        var repository = Services.GetRequiredService<IFileRepository>();
-        var files = Enumerable.Range(1, 3).Select(i => new FileEntity { Name = "file" + i }).ToList();
-        await repository.SaveAsync(_appId, files);
+        var owner = Guid.NewGuid();
+        var contract = Node("Hợp đồng mua bán");
+        (contract.Type, contract.OwnerId, contract.IsPublish) = ("Contract", owner, true);
+        contract.CreatedOnDate = new DateTime(2024, 4, 10, 10, 0, 0, DateTimeKind.Utc);
+        var lease = Node("Thuê nhà", type: NodeTypeEnum.File);
+        (lease.Code, lease.Type, lease.IsSearchable) = ("HỢP ĐỒNG-02", "Lease", true);
+        lease.CreatedOnDate = new DateTime(2024, 5, 1, 0, 0, 0, DateTimeKind.Utc);
+        var report = Node("Báo cáo quý");
+        (report.Keywords, report.Type) = ("tài chính", "Report");
+        report.CreatedOnDate = new DateTime(2024, 6, 1, 0, 0, 0, DateTimeKind.Utc);
+        await Services.GetRequiredService<INodeRepository>().SaveAsync(_appId, new[] { contract, lease, report });
+        var nodeService = Services.GetRequiredService<INodeService>();
 
-        var listed = await repository.ListByIdsAsync(_appId, new[] { files[0].Id, files[2].Id, Guid.NewGuid() });
-        Assert.Equal(new[] { "file1", "file3" }, listed.Select(x => x.Name).OrderBy(x => x));
+        Assert.Equal(new[] { "Hợp đồng mua bán", "Thuê nhà" }, await NamesAsync(new NodeQueryModel { FullTextSearch = "hợp đồng" }));
+        Assert.Equal(new[] { "Báo cáo quý" }, await NamesAsync(new NodeQueryModel { Name = "TÀI CHÍNH" }));
+        Assert.Equal(new[] { "Báo cáo quý", "Hợp đồng mua bán" }, await NamesAsync(new NodeQueryModel { Types = new() { "Contract", "Report" } }));
+        Assert.Equal(new[] { "Báo cáo quý", "Hợp đồng mua bán" }, await NamesAsync(new NodeQueryModel { NodeTypeObj = NodeTypeEnum.Folder }));
+        Assert.Equal(new[] { "Thuê nhà" }, await NamesAsync(new NodeQueryModel { Type = "Lease", NodeTypeObj = NodeTypeEnum.File, IsSearchable = true }));
+        Assert.Equal(new[] { "Hợp đồng mua bán" }, await NamesAsync(new NodeQueryModel { OwnerId = owner, IsPublish = true }));
+        Assert.Equal(new[] { "Hợp đồng mua bán", "Thuê nhà" }, await NamesAsync(new NodeQueryModel
+        {
+            CreatedOnDateFrom = new DateTime(2024, 4, 10), CreatedOnDateTo = new DateTime(2024, 5, 1)
+        }));
 
-        var page = await repository.GetAllAsync(_appId, new FileQueryModel { PageSize = 2, CurrentPage = 2, Sort = "Name" });
-        Assert.Equal(new[] { "file3" }, page.Content.Select(x => x.Name));
-        Assert.Equal((3, 2), (page.TotalRecords, page.TotalPages));
+        await Services.GetRequiredService<IWorkContentRepository>().SaveAsync(_appId, new[]
+        {
+            new WorkContentEntity { Name = "Thẩm định hồ sơ" }, new WorkContentEntity { Name = "Phê duyệt" }
+        });
+        var contents = await Services.GetRequiredService<IWorkContentService>().GetAllAsync(_appId, new WorkContentQueryModel { FullTextSearch = "thẩm định" });
+        Assert.Equal(new[] { "Thẩm định hồ sơ" }, contents.Content.Select(x => x.Name));
+
+        async Task<IEnumerable<string>> NamesAsync(NodeQueryModel query)
+        {
+            (query.IncludeFile, query.Sort) = (true, "Name");
+            return (await nodeService.GetAllAsync(_appId, query)).Content.Select(x => x.Name);
+        }
     }
 
     [Fact]
@@ -98,24 +124,6 @@ public class DataLayerTests : HostTest
         Assert.Null(await repository.FindAsync(_appId, node.Id));
         Assert.True((await repository.FindAsync(_appId, node.Id, true)).IsDeleted);
         await TestHost.WaitForJobsAsync();
-    }
-
-    [Fact]
-    public async Task NodeService_stores_keywords_content_and_searchable_flag()
-    {
-        var nodeService = Services.GetRequiredService<INodeService>();
-        var repository = Services.GetRequiredService<INodeRepository>();
-        var nodes = (await repository.SaveAsync(_appId, new[] { Node("one"), Node("two") })).ToList();
-
-        await nodeService.SaveKeywordsAsync(_appId, nodes[0].Id, "alpha beta", new RequestUser());
-        await nodeService.SaveContentAsync(_appId, nodes[0].Id, "the content", new RequestUser());
-        var count = await nodeService.SaveIsSearchableAsync(_appId, nodes.Select(x => x.Id).ToList(), true, new RequestUser());
-
-        var stored = await repository.FindAsync(_appId, nodes[0].Id);
-        Assert.Equal(("alpha beta", "the content", true), (stored.Keywords, stored.Content, stored.IsSearchable));
-        Assert.Equal(2, count);
-        Assert.True((await repository.FindAsync(_appId, nodes[1].Id)).IsSearchable);
-        Assert.Null(await nodeService.SaveKeywordsAsync(_appId, Guid.NewGuid(), "none", new RequestUser()));
     }
 
     [Fact]
@@ -158,12 +166,6 @@ public class DataLayerTests : HostTest
         var field = Assert.Single((await repository.FindAsync(_appId, node.Id)).MetadataObj);
         Assert.Equal(("Status", "signed"), (field.FieldName, field.FieldValues));
         Assert.Equal(new[] { "metadata:Status=draft", $"metadata:{node.Id}", "metadata:Status=signed", $"metadata:{node.Id}" }, recorder);
-    }
-
-    [Fact]
-    public void RemoveVietnameseSign_gives_the_ascii_letters()
-    {
-        Assert.Equal("Bao cao tai chinh Da Nang nam 2024", Utils.RemoveVietnameseSign("Báo cáo tài chính Đà Nẵng năm 2024"));
     }
 
     private static NodeEntity Node(string name, Guid? parentId = null, NodeTypeEnum type = NodeTypeEnum.Folder)

@@ -77,7 +77,7 @@ public class FileAndWorkContentSearchTests : HostTest
         {
             new MetadataFilterQuery { Filters = new() { new MetadataFilterObject { FieldName = "Year", Compare = new() { new MetadataCompareObject { FieldOperator = "LT", FieldValues = "2024" } } } } }
         }));
-        Assert.Equal(new[] { "Hợp đồng.docx" }, await TitlesAsync(q => (q.DateFrom, q.DateTo) = (new DateTime(2024, 5, 1), new DateTime(2024, 12, 31))));
+        Assert.Equal(new[] { "Hợp đồng.docx" }, await TitlesAsync(q => (q.DateFrom, q.DateTo) = (new DateTime(2024, 5, 1), new DateTime(2024, 6, 10))));
         Assert.Equal(new[] { "Báo cáo quý.pdf" }, await TitlesAsync(q => q.ParentId = report.ParentId));
 
         var page = await fileSearch.FilterAsync(new FileSearchQueryModel { ApplicationId = _appId, PageSize = 1, CurrentPage = 2 });
@@ -131,7 +131,7 @@ public class FileAndWorkContentSearchTests : HostTest
         var contract = new FileEntity
         {
             Name = "Hợp đồng.docx", Type = "Contract", ParentId = Guid.NewGuid(),
-            CreatedOnDate = new DateTime(2024, 6, 10, 0, 0, 0, DateTimeKind.Utc),
+            CreatedOnDate = new DateTime(2024, 6, 10, 10, 0, 0, DateTimeKind.Utc),
             FileMetadataObject = new FileMetadata { FileName = "Hợp đồng.docx", FileSize = 2000 },
             MetadataContentObj = new() { new MetaField { FieldName = "Year", FieldValues = "2023" } }
         };

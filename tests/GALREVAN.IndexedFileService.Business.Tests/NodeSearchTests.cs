@@ -115,20 +115,39 @@ public class NodeSearchTests : HostTest
     }
 
     [Fact]
-    public async Task Without_the_search_engine_the_database_answers()
+    public async Task Without_the_search_engine_edits_complete_and_the_database_answers()
     {
         await SaveAndIndexAsync(Node("indexed"));
-        await Services.GetRequiredService<INodeRepository>().SaveAsync(_appId, new[] { Node("only in the database") });
-
         Assert.Equal(new[] { "indexed" }, await SearchAsync(new NodeQueryModel()));
-        var fromDatabase = await Services.GetRequiredService<INodeService>().GetAllAsync(_appId, new NodeQueryModel { UseSearchEngine = false, Sort = "Name" });
-        Assert.Equal(new[] { "indexed", "only in the database" }, fromDatabase.Content.Select(x => x.Name));
 
         using var host = _host.BuildHost(new() { ["ElasticSearchSettings:Url"] = "" });
         using var scope = host.Services.CreateScope();
-        var withoutUrl = await scope.ServiceProvider.GetRequiredService<INodeService>().ListIdObjectsAsync(_appId,
-            new NodeQueryModel { UseSearchEngine = true, Sort = "Name" });
-        Assert.Equal(2, withoutUrl.Count());
+        var nodeService = scope.ServiceProvider.GetRequiredService<INodeService>();
+        var contract = await nodeService.SaveAsync(_appId, Node("Hợp đồng mua bán"), new RequestUser());
+        var report = await nodeService.SaveAsync(_appId, Node("Báo cáo"), new RequestUser());
+        Assert.Equal(2, await nodeService.SaveIsSearchableAsync(_appId, new List<Guid> { contract.Id, report.Id }, true, new RequestUser()));
+        await scope.ServiceProvider.GetRequiredService<IMetadataService>().SaveAsync(_appId,
+            new MetadataEntity { NodeId = report.Id, FieldName = "Status", FieldValues = "draft" }, new RequestUser());
+
+        var found = await nodeService.GetAllAsync(_appId, new NodeQueryModel { UseSearchEngine = true, FullTextSearch = "hợp đồng" });
+        Assert.Equal(new[] { ("Hợp đồng mua bán", true) }, found.Content.Select(x => (x.Name, x.IsSearchable)));
+        Assert.Equal(3, (await nodeService.ListIdObjectsAsync(_appId, new NodeQueryModel { UseSearchEngine = true })).Count());
+        await TestHost.WaitForJobsAsync();
+    }
+
+    [Fact]
+    public async Task Search_filters_by_related_role_and_workflow_status()
+    {
+        var director = Node("director");
+        director.RelatedRoleCodeObjects = new() { "accountant", "director" };
+        director.MetadataObj = new() { new MetaField { FieldName = "WorkflowStatus", FieldValues = "open" } };
+        var clerk = Node("clerk");
+        clerk.RelatedRoleCodeObjects = new() { "clerk" };
+        clerk.MetadataObj = new() { new MetaField { FieldName = "WorkflowStatus", FieldValues = "closed" } };
+        await SaveAndIndexAsync(director, clerk);
+
+        Assert.Equal(new[] { "director" }, await SearchAsync(new NodeQueryModel { RelatedRoles = new() { "director" } }));
+        Assert.Equal(new[] { "clerk" }, await SearchAsync(new NodeQueryModel { WorkflowStatus = "closed" }));
     }
 
     [Fact]
@@ -162,8 +181,9 @@ public class NodeSearchTests : HostTest
         Assert.Equal(new[] { "plain" }, await SearchAsync(new NodeQueryModel { FullTextSearch = "zebra" }));
         await nodeService.SaveContentAsync(_appId, node.Id, "xylophone music", new RequestUser());
         Assert.Equal(new[] { "plain" }, await SearchAsync(new NodeQueryModel { FullTextSearch = "xylophone" }));
-        await nodeService.SaveIsSearchableAsync(_appId, new List<Guid> { node.Id }, true, new RequestUser());
+        Assert.Equal(1, await nodeService.SaveIsSearchableAsync(_appId, new List<Guid> { node.Id }, true, new RequestUser()));
         Assert.Equal(new[] { "plain" }, await SearchAsync(new NodeQueryModel { IsSearchable = true }));
+        Assert.Null(await nodeService.SaveKeywordsAsync(_appId, Guid.NewGuid(), "none", new RequestUser()));
     }
 
     private async Task<List<NodeEntity>> SaveAndIndexAsync(params NodeEntity[] nodes)

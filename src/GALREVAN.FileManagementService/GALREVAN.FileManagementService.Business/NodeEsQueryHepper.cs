@@ -186,7 +186,7 @@ namespace GALREVAN.FileManagementService.Business
                 {
                     searchQuery &= new TermQuery
                     {
-                        Field = Infer.Field<SearchDocumentResponseModel>(x => x.ParentIds),
+                        Field = Infer.Field<SearchDocumentResponseModel>(x => x.ParentIds.Suffix("keyword")),
                         Value = query.ParentId.Value
                     };
                 }

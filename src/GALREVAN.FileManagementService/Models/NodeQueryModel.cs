@@ -15,7 +15,7 @@ namespace GALREVAN.FileManagementService.Models
 
         public bool? UseSearchEngine { get; set; }
 
-        public List<string> WorkflowStatus { get; set; }
+        public string WorkflowStatus { get; set; }
 
         public NodeTypeEnum? NodeTypeObj { get; set; }
 

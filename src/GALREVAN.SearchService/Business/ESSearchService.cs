@@ -55,17 +55,12 @@ namespace GALREVAN.SearchService.Business
             _logger = logger;
         }
 
-        /// <summary>The ids of the indexed documents; null when no search engine is set or the call failed.</summary>
+        /// <summary>The ids of the indexed documents; empty when no search engine is set, null when the call failed.</summary>
         public virtual async Task<IEnumerable<string>> IndexAsync(Guid applicationId, IEnumerable<SearchDocumentResponseModel> documents)
         {
             var settings = _searchServiceSettingsResolver.GetSetting(applicationId.ToString());
             var list = documents.ToList();
-            if (settings == null)
-            {
-                return null;
-            }
-
-            if (!list.Any())
+            if (settings == null || !list.Any())
             {
                 return new List<string>();
             }

@@ -7,7 +7,7 @@ namespace GALREVAN.SearchService.Business
         /// <summary>The id of the indexed document; null when it could not be indexed.</summary>
         Task<string> IndexAsync(Guid applicationId, T searchObject);
 
-        /// <summary>The ids of the indexed documents; null when they could not be indexed.</summary>
+        /// <summary>The ids of the indexed documents; empty when no search engine is set, null when they could not be indexed.</summary>
         Task<IEnumerable<string>> IndexAsync(Guid applicationId, IEnumerable<T> searchObjects);
 
         /// <summary>The id of the deleted document; null when it could not be deleted.</summary>

@@ -88,6 +88,18 @@ namespace GALREVAN.FileManagementService.Business
             return items;
         }
 
+        /// <summary>Case-insensitive: the text is in the Name, the Code or the Keywords.</summary>
+        protected static IQueryable<T> FilterText(IQueryable<T> items, string text)
+        {
+            if (string.IsNullOrWhiteSpace(text))
+            {
+                return items;
+            }
+
+            text = text.ToLower();
+            return items.Where(x => x.Name.ToLower().Contains(text) || x.Code.ToLower().Contains(text) || x.Keywords.ToLower().Contains(text));
+        }
+
         protected async Task<Pagination<T>> GetPageAsync(IQueryable<T> items, PaginationRequest pagination)
         {
             var total = await items.CountAsync();

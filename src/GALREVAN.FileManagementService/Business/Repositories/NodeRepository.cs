@@ -45,11 +45,67 @@ namespace GALREVAN.FileManagementService.Business
 
         /// <summary>
         /// Id/ListId; ParentId: its children, or all its descendants with GetRecursive; IncludeFile false leaves out
-        /// file nodes.
+        /// file nodes; and the filters on plain columns: FullTextSearch and Name (in Name, Code or Keywords), Type/Types,
+        /// NodeTypeObj, OwnerId, IsPublish, IsSearchable, CreatedOnDate and LastModifiedOnDate from/to.
         /// </summary>
         protected virtual async Task<IQueryable<NodeEntity>> FilterAsync(IQueryable<NodeEntity> nodes, NodeQueryModel query)
         {
-            nodes = Filter(nodes, query);
+            nodes = FilterText(FilterText(Filter(nodes, query), query.FullTextSearch), query.Name);
+            if (!string.IsNullOrWhiteSpace(query.Type))
+            {
+                nodes = nodes.Where(x => x.Type == query.Type);
+            }
+
+            if (query.Types != null && query.Types.Any())
+            {
+                nodes = nodes.Where(x => query.Types.Contains(x.Type));
+            }
+
+            if (query.NodeTypeObj != null)
+            {
+                var fileNodeType = NodeTypeEnum.File.ToString();
+                nodes = query.NodeTypeObj == NodeTypeEnum.File ? nodes.Where(x => x.NodeType == fileNodeType) : nodes.Where(x => x.NodeType != fileNodeType);
+            }
+
+            if (query.OwnerId.HasValue)
+            {
+                nodes = nodes.Where(x => x.OwnerId == query.OwnerId);
+            }
+
+            if (query.IsPublish.HasValue)
+            {
+                nodes = nodes.Where(x => x.IsPublish == query.IsPublish.Value);
+            }
+
+            if (query.IsSearchable.HasValue)
+            {
+                nodes = nodes.Where(x => x.IsSearchable == query.IsSearchable.Value);
+            }
+
+            if (query.CreatedOnDateFrom != null)
+            {
+                var createdOnDateFrom = Utc(query.CreatedOnDateFrom.Value);
+                nodes = nodes.Where(x => x.CreatedOnDate >= createdOnDateFrom);
+            }
+
+            if (query.CreatedOnDateTo != null)
+            {
+                var createdOnDateTo = Utc(query.CreatedOnDateTo.Value);
+                nodes = nodes.Where(x => x.CreatedOnDate <= createdOnDateTo);
+            }
+
+            if (query.LastModifiedDateFrom != null)
+            {
+                var lastModifiedDateFrom = Utc(query.LastModifiedDateFrom.Value);
+                nodes = nodes.Where(x => x.LastModifiedOnDate >= lastModifiedDateFrom);
+            }
+
+            if (query.LastModifiedDateTo != null)
+            {
+                var lastModifiedDateTo = Utc(query.LastModifiedDateTo.Value);
+                nodes = nodes.Where(x => x.LastModifiedOnDate <= lastModifiedDateTo);
+            }
+
             if (query.ParentId != null && query.ParentId != Guid.Empty)
             {
                 var parentIds = new List<Guid> { query.ParentId.Value };
@@ -74,6 +130,12 @@ namespace GALREVAN.FileManagementService.Business
             }
 
             return nodes;
+        }
+
+        /// <summary>A date of the query as the search engine reads it: without a kind, it is UTC.</summary>
+        private static DateTime Utc(DateTime value)
+        {
+            return value.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(value, DateTimeKind.Utc) : value.ToUniversalTime();
         }
     }
 }

@@ -34,10 +34,10 @@ namespace GALREVAN.FileManagementService.Business
             return GetPageAsync(Filter(Query(applicationId, false), query), query);
         }
 
-        /// <summary>Id/ListId, and the node (NodeId, ListNodeId) the work contents belong to.</summary>
+        /// <summary>Id/ListId, FullTextSearch and Name, and the node (NodeId, ListNodeId) the work contents belong to.</summary>
         protected virtual IQueryable<WorkContentEntity> Filter(IQueryable<WorkContentEntity> items, WorkContentQueryModel query)
         {
-            items = base.Filter(items, query);
+            items = FilterText(FilterText(base.Filter(items, query), query.FullTextSearch), query.Name);
             if (query.NodeId.HasValue)
             {
                 items = items.Where(x => x.FkNodeId == query.NodeId.Value);

@@ -7,23 +7,16 @@ using GALREVAN.FileManagementService.Models;
 using GALREVAN.SearchService.Business;
 using GALREVAN.SearchService.Common;
 using GALREVAN.SearchService.Entities;
-using Syncfusion.XlsIO;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using GALREVAN.Framework.Entities.Metadata;
-using S_ERP.FileManagementService.Entities.NodeEntities;
-using GALREVAN.FileManagementService.Entities.NodeEntities.ImportExport;
-using GALREVAN.SearchService.Business.Core;
 using GALREVAN.FileManagementService.Business.Nodes.Interceptors;
-using static GALREVAN.SearchService.Common.IndexDefines;
 using GALREVAN.FileManagementService.Business.Nodes;
 using GALREVAN.Framework.Entities;
 using GALREVAN.FileManagementService.Business;
 using Nest;
-using GALREVAN.Framework.BackgroundProcesses.ImportExport.Constant;
-using GALREVAN.FileManagementService.Common.Constants;
 
 namespace GALREVAN.FileManagementService.Business.Nodes
 {
