@@ -5,11 +5,6 @@ using GALREVAN.Framework.Entities.Metadata;
 
 namespace GALREVAN.FileManagementService.Business
 {
-    public interface IMetadataService
-    {
-        Task<MetadataEntity> SaveAsync(Guid applicationId, MetadataEntity metadata, RequestUser actor);
-    }
-
     /// <summary>
     /// Metadata fields of nodes: a saved field is stored, put into its node's MetadataObj, and handed to the
     /// after-saved interceptors in their Order.

@@ -8,25 +8,6 @@ using GALREVAN.Framework.Entities;
 
 namespace GALREVAN.FileManagementService.Business
 {
-    public interface INodeService
-    {
-        Task<Pagination<NodeEntity>> GetAllAsync(Guid applicationId, NodeQueryModel query);
-
-        Task<IEnumerable<BaseIdEntity>> ListIdObjectsAsync(Guid applicationId, NodeQueryModel query);
-
-        Task<IEnumerable<NodeEntity>> ListByIdsAsync(Guid applicationId, IEnumerable<Guid> ids);
-
-        Task<NodeEntity> SaveAsync(Guid applicationId, NodeEntity node, RequestUser actor);
-
-        Task<NodeEntity?> DeleteAsync(Guid applicationId, Guid nodeId, RequestUser actor);
-
-        Task<NodeEntity?> SaveKeywordsAsync(Guid applicationId, Guid nodeId, string content, RequestUser actor);
-
-        Task<NodeEntity?> SaveContentAsync(Guid applicationId, Guid nodeId, string content, RequestUser actor);
-
-        Task<int> SaveIsSearchableAsync(Guid applicationId, List<Guid> nodeIds, bool isSearchable, RequestUser actor);
-    }
-
     /// <summary>
     /// Nodes in the database. SaveAsync and DeleteAsync (a soft delete) run the before and after interceptors in
     /// their Order; the Save*Async of one field store it without them.
@@ -141,21 +122,6 @@ namespace GALREVAN.FileManagementService.Business
             update(node);
             await _nodeRepository.SaveAsync(applicationId, new[] { node });
             return node;
-        }
-    }
-
-    public interface INodeBaseService
-    {
-    }
-
-    public class NodeBaseService : INodeBaseService
-    {
-        public NodeBaseService(FileSettings fileSettings,
-            INodeService nodeService,
-            INodeRepository nodeRepository,
-            IFileRepository fileRepository,
-            IPermissionValidatorResolver permissionValidatorResolver)
-        {
         }
     }
 }

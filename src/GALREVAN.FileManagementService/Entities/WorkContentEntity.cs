@@ -1,14 +1,8 @@
-using GALREVAN.Framework.Entities;
-
 namespace GALREVAN.FileManagementService.Entities
 {
     public class WorkContentEntity : NodeBase
     {
         /// <summary>The node this work content belongs to.</summary>
         public Guid? FkNodeId { get; set; }
-    }
-
-    public class WorkContentIdObject : BaseIdEntity
-    {
     }
 }

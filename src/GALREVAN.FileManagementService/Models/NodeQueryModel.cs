@@ -29,29 +29,4 @@ namespace GALREVAN.FileManagementService.Models
 
         public bool IncludeManageOnly { get; set; }
     }
-
-    public class WorkContentQueryModel : NodeQueryModel
-    {
-        public Guid? NodeId { get; set; }
-
-        public List<Guid> ListNodeId { get; set; }
-    }
-
-    public class FileSearchQueryModel : NodeQueryModel
-    {
-        public Dictionary<string, string> Property { get; set; }
-
-        public Dictionary<string, string> Metadata { get; set; }
-
-        public DateTime DateFrom { get; set; }
-
-        public DateTime DateTo { get; set; }
-    }
-
-    public class FileQueryModel : NodeBaseQueryModel
-    {
-        public string FileExtension { get; set; }
-
-        public string FileName { get; set; }
-    }
 }

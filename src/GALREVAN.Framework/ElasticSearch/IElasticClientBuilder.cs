@@ -9,17 +9,4 @@ namespace GALREVAN.Framework.ElasticSearch
 
         string BuildIndexName(ElasticSearchSettings settings);
     }
-
-    public class ElasticClientBuilder : IElasticClientBuilder
-    {
-        public virtual Task<ElasticClient> BuildClient(ElasticSearchSettings settings)
-        {
-            return Task.FromResult(ElasticUtils.BuildClient(settings));
-        }
-
-        public virtual string BuildIndexName(ElasticSearchSettings settings)
-        {
-            return ElasticUtils.BuildIndexName(settings);
-        }
-    }
 }

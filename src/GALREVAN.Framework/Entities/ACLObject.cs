@@ -7,16 +7,4 @@ namespace GALREVAN.Framework.Entities
     {
         public List<ACLItem> ACLItems { get; set; } = new List<ACLItem>();
     }
-
-    public class ACLItem
-    {
-        /// <summary>The user id or role code.</summary>
-        public string objectId { get; set; }
-
-        /// <summary><see cref="Enums.ObjectType"/>.</summary>
-        public string objectType { get; set; }
-
-        /// <summary><see cref="Enums.AccessType"/>.</summary>
-        public string accessType { get; set; }
-    }
 }

@@ -2,37 +2,11 @@ using GALREVAN.Framework.ElasticSearch;
 using GALREVAN.Framework.ElasticSearch.Configs;
 using GALREVAN.SearchService.Common;
 using GALREVAN.SearchService.Entities;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Nest;
 
 namespace GALREVAN.SearchService.Business
 {
-    public interface IElasticSearchSettingResolver
-    {
-        /// <summary>The search engine of the application; null when none is configured.</summary>
-        ElasticSearchSettings GetSetting(string applicationId);
-    }
-
-    /// <summary>
-    /// The "ElasticSearchSettings" configuration section, one index for all applications.
-    /// </summary>
-    public class ElasticSearchSettingResolver : IElasticSearchSettingResolver
-    {
-        private readonly IConfiguration _configuration;
-
-        public ElasticSearchSettingResolver(IConfiguration configuration)
-        {
-            _configuration = configuration;
-        }
-
-        public virtual ElasticSearchSettings GetSetting(string applicationId)
-        {
-            var settings = _configuration.GetSection(nameof(ElasticSearchSettings)).Get<ElasticSearchSettings>();
-            return string.IsNullOrWhiteSpace(settings?.Url) ? null : settings;
-        }
-    }
-
     /// <summary>
     /// Writes search documents into the index of the application's search engine.
     /// </summary>

@@ -41,8 +41,4 @@ namespace GALREVAN.SearchService.Entities
 
         public ACLObject ACLObject { get; set; }
     }
-
-    public class SearchDocumentResponseModel : SearchDocument
-    {
-    }
 }

@@ -3,8 +3,4 @@ namespace GALREVAN.FileManagementService.Business.Permissions
     public interface IPermissionValidatorResolver
     {
     }
-
-    public class PermissionValidatorResolver : IPermissionValidatorResolver
-    {
-    }
 }

@@ -3,12 +3,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace GALREVAN.FileManagementService.Business
 {
-    public interface IMetadataRepository
-    {
-        /// <summary>Stores the value of the node's field, replacing the one stored before.</summary>
-        Task<MetadataEntity> SaveAsync(Guid applicationId, MetadataEntity metadata);
-    }
-
     public class MetadataRepository : IMetadataRepository
     {
         private readonly FileManagementDbContext _dbContext;

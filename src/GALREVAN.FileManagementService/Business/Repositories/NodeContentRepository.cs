@@ -5,15 +5,6 @@ using Microsoft.EntityFrameworkCore;
 
 namespace GALREVAN.FileManagementService.Business
 {
-    public interface INodeContentRepository
-    {
-        Task<NodeContentEntity> FindAsync(Guid applicationId, Guid id);
-
-        Task<int> GetCountAsync(Guid applicationId, NodeContentQueryModel query);
-
-        Task<IEnumerable<NodeContentEntity>> ListAllAsync(Guid applicationId, NodeContentQueryModel query);
-    }
-
     public class NodeContentRepository : INodeContentRepository
     {
         private readonly FileManagementDbContext _dbContext;

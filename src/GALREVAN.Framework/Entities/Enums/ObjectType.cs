@@ -6,11 +6,4 @@ namespace GALREVAN.Framework.Entities.Enums
 
         public const string ROLE = "ROLE";
     }
-
-    public static class AccessType
-    {
-        public const string Editable = "Editable";
-
-        public const string Manage = "Manage";
-    }
 }

@@ -15,13 +15,4 @@ namespace GALREVAN.FileManagementService.Business
 
         List<ISort> BuildSimpleSorts(string sortExpression);
     }
-
-    public interface IFileEsQueryHepper
-    {
-        List<ISort> BuildSimpleSorts(string sortExpression);
-
-        QueryContainer BuildSimpleFileQuery(FileQueryModel query, Guid applicationId);
-
-        QueryContainer BuildTextSearchQuery(FileQueryModel query);
-    }
 }

@@ -1,0 +1,6 @@
+namespace GALREVAN.FileManagementService.Business.Interceptors
+{
+    public interface IMetadataAfterDeletedInterceptor
+    {
+    }
+}

@@ -1,0 +1,6 @@
+namespace GALREVAN.FileManagementService.Business
+{
+    public interface INodeBaseService
+    {
+    }
+}

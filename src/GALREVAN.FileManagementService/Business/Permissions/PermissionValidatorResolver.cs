@@ -1,0 +1,6 @@
+namespace GALREVAN.FileManagementService.Business.Permissions
+{
+    public class PermissionValidatorResolver : IPermissionValidatorResolver
+    {
+    }
+}

@@ -1,0 +1,8 @@
+using GALREVAN.Framework.Entities;
+
+namespace GALREVAN.FileManagementService.Entities
+{
+    public class WorkContentIdObject : BaseIdEntity
+    {
+    }
+}

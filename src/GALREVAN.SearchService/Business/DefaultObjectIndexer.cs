@@ -1,0 +1,6 @@
+namespace GALREVAN.SearchService.Business
+{
+    public class DefaultObjectIndexer<T> : IObjectIndexer<T>
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace GALREVAN.SearchService.Business
+{
+    public interface ISearchObjectGetterService<T>
+    {
+        Task<T> FindSearchObjectAsync(string applicationId, string id);
+    }
+}

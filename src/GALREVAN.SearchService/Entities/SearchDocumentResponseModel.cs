@@ -1,0 +1,6 @@
+namespace GALREVAN.SearchService.Entities
+{
+    public class SearchDocumentResponseModel : SearchDocument
+    {
+    }
+}
