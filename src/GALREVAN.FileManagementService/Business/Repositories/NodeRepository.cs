@@ -34,6 +34,7 @@ namespace GALREVAN.FileManagementService.Business
         /// </summary>
         protected virtual async Task<IQueryable<NodeEntity>> FilterAsync(IQueryable<NodeEntity> nodes, NodeQueryModel query)
         {
+            var fileNodeType = NodeTypeEnum.File.ToString();
             nodes = FilterText(FilterText(Filter(nodes, query), query.FullTextSearch), query.Name);
             if (!string.IsNullOrWhiteSpace(query.Type))
             {
@@ -47,7 +48,6 @@ namespace GALREVAN.FileManagementService.Business
 
             if (query.NodeTypeObj != null)
             {
-                var fileNodeType = NodeTypeEnum.File.ToString();
                 nodes = query.NodeTypeObj == NodeTypeEnum.File ? nodes.Where(x => x.NodeType == fileNodeType) : nodes.Where(x => x.NodeType != fileNodeType);
             }
 
@@ -109,7 +109,6 @@ namespace GALREVAN.FileManagementService.Business
 
             if (!query.IncludeFile)
             {
-                var fileNodeType = NodeTypeEnum.File.ToString();
                 nodes = nodes.Where(x => x.NodeType != fileNodeType);
             }
 
