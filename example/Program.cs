@@ -41,10 +41,11 @@ using (var scope = host.Services.CreateScope())
     }
 }
 
-// One indexing job a saved folder: wait until they have all run and none is enqueued or processing.
+// One indexing job a saved folder: wait until each has run, or failed and waits for its retry, and none is enqueued
+// or processing.
 var monitoring = JobStorage.Current.GetMonitoringApi();
 while (monitoring.EnqueuedCount("default") > 0 || monitoring.ProcessingCount() > 0
-       || monitoring.SucceededListCount() + monitoring.FailedCount() < folderNames.Count)
+       || monitoring.SucceededListCount() + monitoring.FailedCount() + monitoring.ScheduledCount() < folderNames.Count)
 {
     await Task.Delay(100);
 }

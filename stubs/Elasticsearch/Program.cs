@@ -1,8 +1,8 @@
 // Stand-in for the Elasticsearch server, which no package registry serves. An in-memory ASP.NET Core app that
 // answers what NEST 7.17 sends from this library: the product check (GET /), index exists/create/get, bulk indexing,
 // GET and DELETE by id, and _search with the query kinds the library builds (bool, term, match, multi_match, range,
-// exists). It is not Elasticsearch: no analyzers beyond lower-case word tokens, no scoring (hits come in insertion
-// order unless sorted), one node, nothing persisted.
+// exists, wildcard). It is not Elasticsearch: no analyzers beyond lower-case word tokens, no scoring (hits come in
+// insertion order unless sorted), one node, nothing persisted.
 // Start: dotnet run --project stubs/Elasticsearch -- --urls http://127.0.0.1:9200
 using System.Globalization;
 using System.Text.Json;
@@ -305,6 +305,7 @@ internal static class Query
                 "match" => Match(body, source),
                 "multi_match" => MultiMatch(body!.AsObject(), source),
                 "range" => Range(body, source),
+                "wildcard" => Wildcard(body, source),
                 "exists" => Values(source, body!["field"]!.GetValue<string>()).Any(),
                 _ => throw new QueryException($"unknown query [{kind}]")
             };
@@ -389,6 +390,20 @@ internal static class Query
             "lte" => Compare(value, EndOfDay(bound.Value, dates)) <= 0,
             _ => true
         }));
+    }
+
+    /// <summary>
+    /// "*" any characters, "?" one, against the whole value of a ".keyword" field, else against one of its
+    /// lower-case tokens; the pattern is not analysed, so case counts unless case_insensitive.
+    /// </summary>
+    private static bool Wildcard(JsonNode body, JsonObject source)
+    {
+        var field = Field(body, out var options);
+        var ignoreCase = (options as JsonObject)?["case_insensitive"]?.GetValue<bool>() == true;
+        var pattern = new Regex("^" + Regex.Escape(Text(Value(options))).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
+            RegexOptions.Singleline | RegexOptions.CultureInvariant | (ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None));
+        var exact = field.EndsWith(".keyword");
+        return Values(source, field).SelectMany(x => exact ? new List<string> { Text(x) } : Tokens(Text(x))).Any(pattern.IsMatch);
     }
 
     /// <summary>A date bound without a time, as gt/lte read it on a date field: the last millisecond of that day.</summary>

@@ -4,6 +4,7 @@ using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Models;
 using GALREVAN.Framework.ElasticSearch;
 using GALREVAN.Framework.Entities;
+using GALREVAN.Framework.Entities.Enums;
 using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.Metadata.Models.Query;
 using GALREVAN.SearchService.Business;
@@ -79,6 +80,7 @@ public class FileAndWorkContentSearchTests : HostTest
         }));
         Assert.Equal(new[] { "Hợp đồng.docx" }, await TitlesAsync(q => (q.DateFrom, q.DateTo) = (new DateTime(2024, 5, 1), new DateTime(2024, 6, 10))));
         Assert.Equal(new[] { "Báo cáo quý.pdf" }, await TitlesAsync(q => q.ParentId = report.ParentId));
+        Assert.Equal(new[] { "Báo cáo quý.pdf" }, await TitlesAsync(q => q.Users = new() { "u1" }));
 
         var page = await fileSearch.FilterAsync(new FileSearchQueryModel { ApplicationId = _appId, PageSize = 1, CurrentPage = 2 });
         Assert.Equal((2, 2, 1), (page.TotalRecords, page.CurrentPage, page.Content.Count()));
@@ -126,6 +128,7 @@ public class FileAndWorkContentSearchTests : HostTest
             CreatedOnDate = new DateTime(2024, 1, 10, 0, 0, 0, DateTimeKind.Utc),
             FileMetadataObject = new FileMetadata { FileName = "Báo cáo quý.pdf", FileSize = 1000 },
             LabelsObjs = new() { new LabelObject { ObjectCode = "urgent", ObjectName = "Khẩn" } },
+            ACLObject = new ACLObject { ACLItems = new() { new ACLItem { objectId = "u1", objectType = ObjectType.USER, accessType = AccessType.Editable } } },
             MetadataContentObj = new() { new MetaField { FieldName = "Year", FieldValues = "2024" } }
         };
         var contract = new FileEntity

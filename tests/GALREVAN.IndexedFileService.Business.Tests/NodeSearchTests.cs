@@ -94,6 +94,7 @@ public class NodeSearchTests : HostTest
             Group("AND", null, Filter("SignedOn", "LT", "2024-05-01", "DATE"))));
         Assert.Equal(new[] { "june draft", "march signed", "september signed" }, await MetadataSearchAsync(Group("AND", "OR", signed),
             Group("AND", null, fromMay)));
+        Assert.Equal(new[] { "march signed", "september signed" }, await MetadataSearchAsync(Group("AND", null, Filter("Status", "INCLUDE", "Sign", "TEXT"))));
 
         Task<IEnumerable<string>> MetadataSearchAsync(params MetadataFilterQuery[] groups)
         {
@@ -168,6 +169,15 @@ public class NodeSearchTests : HostTest
         Assert.Equal((node.Id, "mapped", "C-1", parent.Id, true, false), (mapped.Id, mapped.Name, mapped.Code, mapped.ParentId, mapped.IsPublish, mapped.IsDeleted));
         Assert.Equal((node.CreatedOnDate, node.PublishStartDate), (mapped.CreatedOnDate.ToUniversalTime(), mapped.PublishStartDate?.ToUniversalTime()));
         Assert.Empty(await SearchAsync(new NodeQueryModel { ParentId = parent.Id }));
+
+        // A root node's document as a writer that keeps null properties stores it.
+        var root = (await SaveAndIndexAsync(Node("root")))[0];
+        var document = await _host.GetDocumentAsync(root.Id);
+        document["additionProperties"]!["ParentId"] = null;
+        await _host.Http.PostAsync($"{_host.ElasticsearchUrl}/{TestHost.IndexName}/_bulk",
+            new StringContent($"{{\"index\":{{\"_id\":\"{root.Id}\"}}}}\n{document.ToJsonString()}\n"));
+        mapped = (await service.GetAllAsync(_appId, new NodeQueryModel { UseSearchEngine = true, Id = root.Id })).Content.Single();
+        Assert.Equal(("root", null), (mapped.Name, mapped.ParentId));
     }
 
     [Fact]

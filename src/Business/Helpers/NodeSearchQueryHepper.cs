@@ -21,14 +21,14 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
         {
             QueryContainer queries = null;
             queries &= new TermQuery { Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix(EntityConstant.IS_DELETED)), Value = false };
-            queries &= new TermQuery { Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix(EntityConstant.APPLICATION_ID)), Value = applicationId };
+            queries &= new TermQuery { Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix(EntityConstant.APPLICATION_ID).Suffix("keyword")), Value = applicationId };
             if (query.Id != null)
             {
                 queries &= new TermQuery { Field = Infer.Field<SearchDocument>(x => x.Id.Suffix("keyword")), Value = query.Id.Value };
             }
             if (query.ListId != null && query.ListId.Any())
             {
-                queries &= SearchQueryHelper.BuildListSearchQuery(query.ListId, x => x.Id);
+                queries &= SearchQueryHelper.BuildListSearchQuery(query.ListId, x => x.Id.Suffix("keyword"));
             }
             if (query.OwnerId != null)
             {
@@ -185,7 +185,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
             var sortFileds = SearchQueryHelper.BuildSimpleBaseSorts(sortExpression);
             var additionSortFields = SearchQueryHelper.BuildSimpleBaseSorts(sortExpression, x => x switch
             {
-                nameof(SysNode.Name) => Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix(nameof(SysNode.Name)).Suffix("Keyword")),
+                nameof(SysNode.Name) => Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix(nameof(SysNode.Name)).Suffix("keyword")),
                 _ => null
             });
             sortFileds.AddRange(additionSortFields);
@@ -203,7 +203,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                 }
                 else
                 {
-                    queries &= new TermQuery { Field = Infer.Field<SearchDocument>(x => x.ParentIds), Value = query.ParentId.Value };
+                    queries &= new TermQuery { Field = Infer.Field<SearchDocument>(x => x.ParentIds.Suffix("keyword")), Value = query.ParentId.Value };
                 }
             }
             return queries;

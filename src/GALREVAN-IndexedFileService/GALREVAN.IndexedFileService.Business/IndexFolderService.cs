@@ -114,7 +114,7 @@ namespace GALREVAN.IndexedFileService.Business
 
         public override async Task<VirtualFolder> DeleteAsync(Guid applicationId, string type, Guid id, Guid actorId)
         {
-            var folder = await base.DeleteAsync(applicationId, id, actorId);
+            var folder = await base.DeleteAsync(applicationId, type, id, actorId);
 
             try
             {

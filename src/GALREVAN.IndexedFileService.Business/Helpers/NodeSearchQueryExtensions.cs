@@ -24,16 +24,19 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                 Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.ApplicationId.Suffix("keyword")), (double?)null, (string)null),
                 Value = applicationId.ToString()
             });
-            queryContainer &= ((QueryContainer)new BoolQuery
+            if (!query.IncludeFile)
             {
-                MustNot = new List<QueryContainer> {
-                    new TermQuery
-                    {
-                        Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("NodeTypeObj").Suffix("keyword")), (double?)null, (string)null),
-                        Value = "File"
+                queryContainer &= ((QueryContainer)new BoolQuery
+                {
+                    MustNot = new List<QueryContainer> {
+                        new TermQuery
+                        {
+                            Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("NodeTypeObj").Suffix("keyword")), (double?)null, (string)null),
+                            Value = "File"
+                        }
                     }
-                }
-            });
+                });
+            }
             MinimumShouldMatch percentage = MinimumShouldMatch.Percentage(100.0);
             if (query.Id.HasValue)
             {

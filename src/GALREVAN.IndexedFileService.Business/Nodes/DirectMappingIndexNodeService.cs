@@ -84,57 +84,57 @@ namespace GALREVAN.FileManagementService.Business.Nodes
                 }
             }
 
-            if (document.AdditionProperties.TryGetValue("Code", out var code) && !string.IsNullOrEmpty(code.ToString()))
+            if (document.AdditionProperties.TryGetValue("Code", out var code) && !string.IsNullOrEmpty(code?.ToString()))
             {
                 entity.Code = code.ToString();
             }
 
-            if (document.AdditionProperties.TryGetValue("ObjectId", out var objId) && Guid.TryParse(objId.ToString(), out var objectId))
+            if (document.AdditionProperties.TryGetValue("ObjectId", out var objId) && Guid.TryParse(objId?.ToString(), out var objectId))
             {
                 entity.ObjectId = objectId;
             }
 
-            if (document.AdditionProperties.TryGetValue("ObjectType", out var objectTypeObj) && !string.IsNullOrEmpty(objectTypeObj.ToString()))
+            if (document.AdditionProperties.TryGetValue("ObjectType", out var objectTypeObj) && !string.IsNullOrEmpty(objectTypeObj?.ToString()))
             {
                 entity.ObjectType = objectTypeObj.ToString();
             }
 
             if (document.AdditionProperties.TryGetValue("NodeTypeObj", out var nodeTypeObj))
             {
-                entity.NodeType = nodeTypeObj.ToString();
+                entity.NodeType = nodeTypeObj?.ToString();
             }
 
-            if (document.AdditionProperties.TryGetValue("LastModifiedByUserId", out var lastModifiedByUserId) && Guid.TryParse(lastModifiedByUserId.ToString(), out var lastModifiedByUserIdResult))
+            if (document.AdditionProperties.TryGetValue("LastModifiedByUserId", out var lastModifiedByUserId) && Guid.TryParse(lastModifiedByUserId?.ToString(), out var lastModifiedByUserIdResult))
             {
                 entity.LastModifiedByUserId = lastModifiedByUserIdResult;
             }
 
-            if (document.AdditionProperties.TryGetValue("CreatedByUserId", out var createdByUserId) && Guid.TryParse(createdByUserId.ToString(), out var createdByUserIdResult))
+            if (document.AdditionProperties.TryGetValue("CreatedByUserId", out var createdByUserId) && Guid.TryParse(createdByUserId?.ToString(), out var createdByUserIdResult))
             {
                 entity.CreatedByUserId = createdByUserIdResult;
             }
 
-            if (document.AdditionProperties.TryGetValue("ParentId", out var parentIdObj) && Guid.TryParse(parentIdObj.ToString(), out var parentId))
+            if (document.AdditionProperties.TryGetValue("ParentId", out var parentIdObj) && Guid.TryParse(parentIdObj?.ToString(), out var parentId))
             {
                 entity.ParentId = parentId;
             }
 
-            if (document.AdditionProperties.TryGetValue("PublishStartDate", out var publishStartDate) && DateTime.TryParse(publishStartDate.ToString(), out var publishStartDateResult))
+            if (document.AdditionProperties.TryGetValue("PublishStartDate", out var publishStartDate) && DateTime.TryParse(publishStartDate?.ToString(), out var publishStartDateResult))
             {
                 entity.PublishStartDate = publishStartDateResult;
             }
 
-            if (document.AdditionProperties.TryGetValue("PublishEndDate", out var publishEndDate) && DateTime.TryParse(publishEndDate.ToString(), out var publishEndDateResult))
+            if (document.AdditionProperties.TryGetValue("PublishEndDate", out var publishEndDate) && DateTime.TryParse(publishEndDate?.ToString(), out var publishEndDateResult))
             {
                 entity.PublishEndDate = publishEndDateResult;
             }
 
-            if (document.AdditionProperties.TryGetValue("LastModifiedOnDate", out var lastModifiedOnDate) && DateTime.TryParse(lastModifiedOnDate.ToString(), out var lastModifiedOnDateResult))
+            if (document.AdditionProperties.TryGetValue("LastModifiedOnDate", out var lastModifiedOnDate) && DateTime.TryParse(lastModifiedOnDate?.ToString(), out var lastModifiedOnDateResult))
             {
                 entity.LastModifiedOnDate = lastModifiedOnDateResult;
             }
 
-            if (document.AdditionProperties.TryGetValue("CreatedOnDate", out var createdOnDate) && DateTime.TryParse(createdOnDate.ToString(), out var createdOnDateResult))
+            if (document.AdditionProperties.TryGetValue("CreatedOnDate", out var createdOnDate) && DateTime.TryParse(createdOnDate?.ToString(), out var createdOnDateResult))
             {
                 entity.CreatedOnDate = createdOnDateResult;
             }

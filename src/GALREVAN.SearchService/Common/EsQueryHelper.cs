@@ -204,7 +204,8 @@ namespace GALREVAN.SearchService.Common
 
         /// <summary>
         /// The comparisons on one field (EQ, LT, LE, GT, GE, INCLUDE; "null" for a missing field), joined by its
-        /// LinkCombineOperators ("AND", else OR). TEXT values compare whole (keyword).
+        /// LinkCombineOperators ("AND", else OR). TEXT values compare whole (keyword); INCLUDE is contained in the
+        /// whole value, in any case.
         /// </summary>
         private static QueryContainer BuildMetadataFilterObjectQuery(MetadataFilterObject filter, double minimumShouldMatch)
         {
@@ -233,7 +234,7 @@ namespace GALREVAN.SearchService.Common
                     "LE" => new TermRangeQuery { Field = valueField, LessThanOrEqualTo = compare.FieldValues },
                     "GT" => new TermRangeQuery { Field = valueField, GreaterThan = compare.FieldValues },
                     "GE" => new TermRangeQuery { Field = valueField, GreaterThanOrEqualTo = compare.FieldValues },
-                    "INCLUDE" => new MatchQuery { Field = field, Query = "*" + compare.FieldValues + "*", MinimumShouldMatch = minimumShouldMatch },
+                    "INCLUDE" => new WildcardQuery { Field = Infer.Field<SearchDocument>(x => x.Metadata.Suffix(filter.FieldName).Suffix("keyword")), Value = "*" + compare.FieldValues + "*", CaseInsensitive = true },
                     _ => null
                 });
             }

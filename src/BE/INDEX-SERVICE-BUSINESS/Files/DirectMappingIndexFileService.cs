@@ -67,7 +67,7 @@ namespace GALREVAN.IndexedFileService.Business.Files
             if (document.AdditionProperties.TryGetValue("IsDeleted", out var isDeleted)
                 && bool.TryParse(isDeleted?.ToString(), out var isDel))
             {
-                target.IsPublish = isDel;
+                target.IsDeleted = isDel;
             }
             if (document.AdditionProperties.TryGetValue("IsPublish", out var isPublish)
                 && bool.TryParse(isPublish?.ToString(), out var isPub))
@@ -79,78 +79,78 @@ namespace GALREVAN.IndexedFileService.Business.Files
             {
                 target.IsSearchable = isSea;
             }
-            if (document.AdditionProperties.TryGetValue("Code", out var code) && !string.IsNullOrEmpty(code.ToString()))
+            if (document.AdditionProperties.TryGetValue("Code", out var code) && !string.IsNullOrEmpty(code?.ToString()))
             {
                 target.Code = code.ToString();
             }
-            if (document.AdditionProperties.TryGetValue("ObjectId", out var objectId) && Guid.TryParse(objectId.ToString(), out var oId))
+            if (document.AdditionProperties.TryGetValue("ObjectId", out var objectId) && Guid.TryParse(objectId?.ToString(), out var oId))
             {
                 target.ObjectId = oId;
             }
-            if (document.AdditionProperties.TryGetValue("ObjectType", out var objectType) && !string.IsNullOrEmpty(objectType.ToString()))
+            if (document.AdditionProperties.TryGetValue("ObjectType", out var objectType) && !string.IsNullOrEmpty(objectType?.ToString()))
             {
                 target.ObjectType = objectType.ToString();
             }
             if (document.AdditionProperties.TryGetValue("NodeTypeObj", out var nodeType))
             {
-                target.NodeType = nodeType.ToString();
+                target.NodeType = nodeType?.ToString();
             }
-            if (document.AdditionProperties.TryGetValue("LastModifiedByUserId", out var lastUpdatedBy) && Guid.TryParse(lastUpdatedBy.ToString(), out var luId))
+            if (document.AdditionProperties.TryGetValue("LastModifiedByUserId", out var lastUpdatedBy) && Guid.TryParse(lastUpdatedBy?.ToString(), out var luId))
             {
                 target.LastModifiedByUserId = luId;
             }
-            if (document.AdditionProperties.TryGetValue("CreatedByUserId", out var createdBy) && Guid.TryParse(createdBy.ToString(), out var ccId))
+            if (document.AdditionProperties.TryGetValue("CreatedByUserId", out var createdBy) && Guid.TryParse(createdBy?.ToString(), out var ccId))
             {
                 target.CreatedByUserId = ccId;
             }
-            if (document.AdditionProperties.TryGetValue("ParentId", out var parentFolderId) && Guid.TryParse(parentFolderId.ToString(), out var pFolderId))
+            if (document.AdditionProperties.TryGetValue("ParentId", out var parentFolderId) && Guid.TryParse(parentFolderId?.ToString(), out var pFolderId))
             {
                 target.ParentId = pFolderId;
             }
-            if (document.AdditionProperties.TryGetValue("PublishStartDate", out var publishStartDateObj) && DateTime.TryParse(publishStartDateObj.ToString(), out var pStartDate))
+            if (document.AdditionProperties.TryGetValue("PublishStartDate", out var publishStartDateObj) && DateTime.TryParse(publishStartDateObj?.ToString(), out var pStartDate))
             {
                 target.PublishStartDate = pStartDate;
             }
-            if (document.AdditionProperties.TryGetValue("PublishEndDate", out var publishEndDateObj) && DateTime.TryParse(publishEndDateObj.ToString(), out var pEndDate))
+            if (document.AdditionProperties.TryGetValue("PublishEndDate", out var publishEndDateObj) && DateTime.TryParse(publishEndDateObj?.ToString(), out var pEndDate))
             {
                 target.PublishEndDate = pEndDate;
             }
-            if (document.AdditionProperties.TryGetValue("LastModifiedOnDate", out var lastModifiedOnDateObj) && DateTime.TryParse(lastModifiedOnDateObj.ToString(), out var lastModifiedOnDate))
+            if (document.AdditionProperties.TryGetValue("LastModifiedOnDate", out var lastModifiedOnDateObj) && DateTime.TryParse(lastModifiedOnDateObj?.ToString(), out var lastModifiedOnDate))
             {
                 target.LastModifiedOnDate = lastModifiedOnDate;
             }
-            if (document.AdditionProperties.TryGetValue("CreatedOnDate", out var createdOnDateObj) && DateTime.TryParse(createdOnDateObj.ToString(), out var createdOnDate))
+            if (document.AdditionProperties.TryGetValue("CreatedOnDate", out var createdOnDateObj) && DateTime.TryParse(createdOnDateObj?.ToString(), out var createdOnDate))
             {
                 target.CreatedOnDate = createdOnDate;
             }
             
             var meta = new FileMetadata();
 
-            if (document.AdditionProperties.TryGetValue("FileExtension", out var fileExtension) && !string.IsNullOrEmpty(fileExtension.ToString()))
+            if (document.AdditionProperties.TryGetValue("FileExtension", out var fileExtension) && !string.IsNullOrEmpty(fileExtension?.ToString()))
             {
                 meta.Type = fileExtension.ToString();
             }
-            if (document.AdditionProperties.TryGetValue("FileName", out var fileName) && !string.IsNullOrEmpty(fileName.ToString()))
+            if (document.AdditionProperties.TryGetValue("FileName", out var fileName) && !string.IsNullOrEmpty(fileName?.ToString()))
             {
                 meta.FileName = fileName.ToString();
             }
-            if (document.AdditionProperties.TryGetValue("AbsoluteUri", out var absoluteUri) && !string.IsNullOrEmpty(absoluteUri.ToString()))
+            if (document.AdditionProperties.TryGetValue("AbsoluteUri", out var absoluteUri) && !string.IsNullOrEmpty(absoluteUri?.ToString()))
             {
                 meta.AbsoluteUri = absoluteUri.ToString();
             }
-            if (document.AdditionProperties.TryGetValue("Container", out var container) && !string.IsNullOrEmpty(container.ToString()))
+            if (document.AdditionProperties.TryGetValue("Container", out var container) && !string.IsNullOrEmpty(container?.ToString()))
             {
                 meta.Container = container.ToString();
             }
-            if (document.AdditionProperties.TryGetValue("FilePath", out var filePath) && !string.IsNullOrEmpty(filePath.ToString()))
+            if (document.AdditionProperties.TryGetValue("FilePath", out var filePath) && !string.IsNullOrEmpty(filePath?.ToString()))
             {
                 meta.FilePath = filePath.ToString();
             }
-            if (document.AdditionProperties.TryGetValue("FileType", out var fileType) && !string.IsNullOrEmpty(fileType.ToString()))
+            if (document.AdditionProperties.TryGetValue("FileType", out var fileType) && !string.IsNullOrEmpty(fileType?.ToString()))
             {
                 meta.FileType = fileType.ToString();
             }
-            if (document.AdditionProperties.TryGetValue("FileId", out var fileId) && !string.IsNullOrEmpty(fileId.ToString()))
+            if (document.AdditionProperties.TryGetValue("FileId", out var fileId) && !string.IsNullOrEmpty(fileId?.ToString()))
             {
                 meta.FileId = fileId.ToString();
             }

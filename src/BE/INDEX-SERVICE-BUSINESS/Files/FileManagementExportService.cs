@@ -18,7 +18,7 @@ namespace GALREVAN.FileManagementService.Business
         public virtual async Task<MemoryStream> GetFileExcelDocumentFile(Guid applicationId, FileSearchQueryModel queryModel, RequestUser actor)
         {
             string templateFile = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportFile"), "TemplateFileSearch.xlsx");
-            string virtualFile = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportFile"), "virtual_TemplateFileSearch.xlsx");
+            string virtualFile = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportFile"), $"virtual_{Guid.NewGuid()}_TemplateFileSearch.xlsx");
 
             queryModel.CurrentPage = 1;
             queryModel.PageSize = 999;
@@ -88,7 +88,7 @@ namespace GALREVAN.FileManagementService.Business
         public virtual async Task<MemoryStream> GetFileWordDocumentFile(Guid applicationId, FileSearchQueryModel queryModel, RequestUser actor)
         {
             string templateFile = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportFile"), $"TemplateFileSearch.docx");
-            string virtualFile = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportFile"), $"virtual_TemplateFileSearch.docx");
+            string virtualFile = Path.Combine(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ExportFile"), $"virtual_{Guid.NewGuid()}_TemplateFileSearch.docx");
             queryModel.CurrentPage = 1;
             queryModel.PageSize = 999;
             var nodes = await _searchService.FilterAsync(queryModel, actor);
@@ -105,7 +105,7 @@ namespace GALREVAN.FileManagementService.Business
                 File.Copy(templateFile, virtualFile, true);
 
                 handler = new WordFileHandler(virtualFile, FileMode.Open);
-                BuildWorkSheetWordDocumentFile(handler, nodes.Content.ToList());
+                await BuildWorkSheetWordDocumentFile(handler, nodes.Content.ToList());
                 return await Task.FromResult(handler.SaveMemoryStream());
             }
             catch (Exception ex)
@@ -132,7 +132,7 @@ namespace GALREVAN.FileManagementService.Business
             var paragraphStyle = word.AddParagraphStyle("Default") as Syncfusion.DocIO.DLS.WParagraphStyle;
 
 
-            paragraphStyle.CharacterFormat.FontName = "TimesNewRoman";
+            paragraphStyle.CharacterFormat.FontName = "Times New Roman";
             paragraphStyle.CharacterFormat.FontSize = 14;
             paragraphStyle.ParagraphFormat.BeforeSpacing = 0;
             paragraphStyle.ParagraphFormat.AfterSpacing = 8;

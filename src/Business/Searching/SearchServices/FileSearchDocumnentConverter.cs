@@ -24,7 +24,7 @@ namespace GALREVAN.FileManagementService.Business.SearchServices
         {
             await base.AddDocumentInfo(doc, file);
 
-            doc.Title = !string.IsNullOrWhiteSpace(file.Name) ? file.Name : (!string.IsNullOrWhiteSpace(file.FileUrl) ? file.FileUrl.Substring(file.FileUrl.LastIndexOf("\\") + 1) : "");
+            doc.Title = !string.IsNullOrWhiteSpace(file.Name) ? file.Name : (!string.IsNullOrWhiteSpace(file.FileUrl) ? file.FileUrl.Substring(file.FileUrl.LastIndexOfAny(new[] { '\\', '/' }) + 1) : "");
             doc.Content = file.FileContent.RemoveVietnameseSign();
         }
         protected override async Task<string> BuildSearchKeyword(SearchDocumentResponseModel document, FileEntity item)

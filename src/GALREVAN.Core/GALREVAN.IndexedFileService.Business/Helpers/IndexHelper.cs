@@ -497,6 +497,7 @@ public static class IndexHelper
             innerShouldConditions.Add(new BoolQuery()
             {
                 Must = mustQueryList,
+                MinimumShouldMatch = 1,
                 Should = shouldQueryList
             });
         }
@@ -551,6 +552,7 @@ public static class IndexHelper
             innerShouldConditions.Add(new BoolQuery()
             {
                 Must = mustQueryList,
+                MinimumShouldMatch = 1,
                 Should = shouldQueryList
             });
         }
@@ -722,11 +724,11 @@ public static class IndexHelper
                     });
                     break;
                 case "INCLUDE":
-                    queryList.Add(new MatchQuery
+                    queryList.Add(new WildcardQuery
                     {
-                        Field = Infer.Field<SearchDocument>(x => x.Metadata.Suffix(metadataFilterObject.FieldName)),
-                        Query = "*" + compare.FieldValues + "*",
-                        MinimumShouldMatch = queryMinimumShouldMatch
+                        Field = Infer.Field<SearchDocument>(x => x.Metadata.Suffix(metadataFilterObject.FieldName).Suffix("keyword")),
+                        Value = "*" + compare.FieldValues + "*",
+                        CaseInsensitive = true
                     });
                     break;
             }

@@ -51,7 +51,7 @@ namespace GALREVAN.FileManagementService.Business.Nodes
         {
         }
 
-        protected virtual Task<IEnumerable<NodeEntity>> ConvertSearchDocumentsToNodeEntities(IEnumerable<SearchDocument> searchDocuments)
+        protected override Task<IEnumerable<NodeEntity>> ConvertSearchDocumentsToNodeEntities(Guid applicationId, IEnumerable<SearchDocumentResponseModel> searchDocuments)
         {
             var res = searchDocuments.Select(this.ConvertSearchDocumentToNodeEntity);
             return Task.FromResult(res);
@@ -87,7 +87,7 @@ namespace GALREVAN.FileManagementService.Business.Nodes
             {
                 if (bool.TryParse(isDeleted?.ToString(), out var isDeletedBool))
                 {
-                    node.IsPublish = isDeletedBool;
+                    node.IsDeleted = isDeletedBool;
                 }
             }
             if (document.AdditionProperties.TryGetValue("IsPublish", out var isPublish))
@@ -107,74 +107,74 @@ namespace GALREVAN.FileManagementService.Business.Nodes
             }
             if (document.AdditionProperties.TryGetValue("Code", out var code))
             {
-                if (!string.IsNullOrEmpty(code.ToString()))
+                if (!string.IsNullOrEmpty(code?.ToString()))
                 {
                     node.Code = code.ToString();
                 }
             }
             if (document.AdditionProperties.TryGetValue("ObjectId", out var objectId))
             {
-                if (Guid.TryParse(objectId.ToString(), out var objectIdGuid))
+                if (Guid.TryParse(objectId?.ToString(), out var objectIdGuid))
                 {
                     node.ObjectId = objectIdGuid;
                 }
             }
             if (document.AdditionProperties.TryGetValue("ObjectType", out var objectType))
             {
-                if (!string.IsNullOrEmpty(objectType.ToString()))
+                if (!string.IsNullOrEmpty(objectType?.ToString()))
                 {
                     node.ObjectType = objectType.ToString();
                 }
             }
             if (document.AdditionProperties.TryGetValue("NodeTypeObj", out var nodeType))
             {
-                node.NodeType =nodeType.ToString();
+                node.NodeType =nodeType?.ToString();
             }
             if (document.AdditionProperties.TryGetValue("LastModifiedByUserId", out var lastModifiedByUserId))
             {
-                if (Guid.TryParse(lastModifiedByUserId.ToString(), out var lastModifiedByUserIdGuid))
+                if (Guid.TryParse(lastModifiedByUserId?.ToString(), out var lastModifiedByUserIdGuid))
                 {
                     node.LastModifiedByUserId = lastModifiedByUserIdGuid;
                 }
             }
             if (document.AdditionProperties.TryGetValue("CreatedByUserId", out var createdByUserId))
             {
-                if (Guid.TryParse(createdByUserId.ToString(), out var createdByUserIdGuid))
+                if (Guid.TryParse(createdByUserId?.ToString(), out var createdByUserIdGuid))
                 {
                     node.CreatedByUserId = createdByUserIdGuid;
                 }
             }
             if (document.AdditionProperties.TryGetValue("ParentId", out var parentId))
             {
-                if (Guid.TryParse(parentId.ToString(), out var parentIdGuid))
+                if (Guid.TryParse(parentId?.ToString(), out var parentIdGuid))
                 {
                     node.ParentId = parentIdGuid;
                 }
             }
             if (document.AdditionProperties.TryGetValue("PublishStartDate", out var publishStartDate))
             {
-                if (DateTime.TryParse(publishStartDate.ToString(), out var publishStartDateDate))
+                if (DateTime.TryParse(publishStartDate?.ToString(), out var publishStartDateDate))
                 {
                     node.PublishStartDate = publishStartDateDate;
                 }
             }
             if (document.AdditionProperties.TryGetValue("PublishEndDate", out var publishEndDate))
             {
-                if (DateTime.TryParse(publishEndDate.ToString(), out var publishEndDateDate))
+                if (DateTime.TryParse(publishEndDate?.ToString(), out var publishEndDateDate))
                 {
                     node.PublishEndDate = publishEndDateDate;
                 }
             }
             if (document.AdditionProperties.TryGetValue("LastModifiedOnDate", out var lastModifiedOnDate))
             {
-                if (DateTime.TryParse(lastModifiedOnDate.ToString(), out var lastModifiedOnDateDate))
+                if (DateTime.TryParse(lastModifiedOnDate?.ToString(), out var lastModifiedOnDateDate))
                 {
                     node.LastModifiedOnDate = lastModifiedOnDateDate;
                 }
             }
             if (document.AdditionProperties.TryGetValue("CreatedOnDate", out var createdOnDate))
             {
-                if (DateTime.TryParse(createdOnDate.ToString(), out var createdOnDateDate))
+                if (DateTime.TryParse(createdOnDate?.ToString(), out var createdOnDateDate))
                 {
                     node.CreatedOnDate = createdOnDateDate;
                 }

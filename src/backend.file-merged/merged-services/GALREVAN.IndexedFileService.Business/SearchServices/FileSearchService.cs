@@ -169,6 +169,10 @@ namespace GALREVAN.FileManagementService.Business.SearchServices
             }
 
             QueryContainer securedQuery = null;
+            if (query.Roles != null || query.Users != null)
+            {
+                securedQuery = _esQueryHelper.BuildUserRoleExpression(query.Users, query.Roles, query.IncludeEmptyACL, query.IncludeEditableOnly, query.IncludeManageOnly, query.MinimumShouldMatch);
+            }
 
             var request = new SearchRequest<SearchDocumentResponseModel>(_elasticClientBuilder.BuildIndexName(setting))
             {
