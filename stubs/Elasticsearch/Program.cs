@@ -359,7 +359,7 @@ internal static class Query
         var text = options is JsonObject o ? o["query"] : options;
         var exact = field.EndsWith(".keyword");
         var words = exact ? new List<string> { Text(text) } : Tokens(Text(text));
-        var fieldWords = Values(source, field).SelectMany(x => exact ? new List<string> { Text(x) } : Tokens(Text(x))).ToHashSet();
+        var fieldWords = Terms(source, field).ToHashSet();
         var required = Required((options as JsonObject)?["minimum_should_match"], words.Count);
         return words.Any() && words.Count(fieldWords.Contains) >= required;
     }
@@ -402,8 +402,7 @@ internal static class Query
         var ignoreCase = (options as JsonObject)?["case_insensitive"]?.GetValue<bool>() == true;
         var pattern = new Regex("^" + Regex.Escape(Text(Value(options))).Replace(@"\*", ".*").Replace(@"\?", ".") + "$",
             RegexOptions.Singleline | RegexOptions.CultureInvariant | (ignoreCase ? RegexOptions.IgnoreCase : RegexOptions.None));
-        var exact = field.EndsWith(".keyword");
-        return Values(source, field).SelectMany(x => exact ? new List<string> { Text(x) } : Tokens(Text(x))).Any(pattern.IsMatch);
+        return Terms(source, field).Any(pattern.IsMatch);
     }
 
     /// <summary>A date bound without a time, as gt/lte read it on a date field: the last millisecond of that day.</summary>
@@ -468,6 +467,13 @@ internal static class Query
         }
 
         return current.SelectMany(Flatten).Where(x => x != null).ToList();
+    }
+
+    /// <summary>What the field indexes: the whole values of a ".keyword" field, else their lower-case tokens.</summary>
+    private static IEnumerable<string> Terms(JsonObject source, string field)
+    {
+        var exact = field.EndsWith(".keyword");
+        return Values(source, field).SelectMany(x => exact ? new List<string> { Text(x) } : Tokens(Text(x)));
     }
 
     private static IEnumerable<JsonNode> Flatten(JsonNode node)

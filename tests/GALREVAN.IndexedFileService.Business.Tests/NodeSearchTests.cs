@@ -174,8 +174,8 @@ public class NodeSearchTests : HostTest
         var root = (await SaveAndIndexAsync(Node("root")))[0];
         var document = await _host.GetDocumentAsync(root.Id);
         document["additionProperties"]!["ParentId"] = null;
-        await _host.Http.PostAsync($"{_host.ElasticsearchUrl}/{TestHost.IndexName}/_bulk",
-            new StringContent($"{{\"index\":{{\"_id\":\"{root.Id}\"}}}}\n{document.ToJsonString()}\n"));
+        (await _host.Http.PostAsync($"{_host.ElasticsearchUrl}/{TestHost.IndexName}/_bulk",
+            new StringContent($"{{\"index\":{{\"_id\":\"{root.Id}\"}}}}\n{document.ToJsonString()}\n"))).EnsureSuccessStatusCode();
         mapped = (await service.GetAllAsync(_appId, new NodeQueryModel { UseSearchEngine = true, Id = root.Id })).Content.Single();
         Assert.Equal(("root", null), (mapped.Name, mapped.ParentId));
     }

@@ -76,10 +76,10 @@ namespace GALREVAN.SearchService.Common
         public virtual QueryContainer BuildMetadataSearch(List<MetadataFilterQuery> metaDataQueries, double minimumShouldMatch)
         {
             var previous = metaDataQueries[0];
-            var result = BuildMetadataFilterQuery(previous, minimumShouldMatch);
+            var result = BuildMetadataFilterQuery(previous);
             foreach (var metaDataQuery in metaDataQueries.Skip(1))
             {
-                var both = new List<QueryContainer> { result, BuildMetadataFilterQuery(metaDataQuery, minimumShouldMatch) };
+                var both = new List<QueryContainer> { result, BuildMetadataFilterQuery(metaDataQuery) };
                 result = previous.CombineOperators == "AND" ? new BoolQuery { Must = both } : new BoolQuery { Should = both };
                 previous = metaDataQuery;
             }
@@ -191,14 +191,14 @@ namespace GALREVAN.SearchService.Common
         }
 
         /// <summary>The group's filters joined by its LinkCombineOperators ("AND", else OR).</summary>
-        private static QueryContainer BuildMetadataFilterQuery(MetadataFilterQuery metadataFilterQuery, double minimumShouldMatch)
+        private static QueryContainer BuildMetadataFilterQuery(MetadataFilterQuery metadataFilterQuery)
         {
             if (metadataFilterQuery?.Filters == null || !metadataFilterQuery.Filters.Any())
             {
                 return null;
             }
 
-            var queries = metadataFilterQuery.Filters.Select(x => BuildMetadataFilterObjectQuery(x, minimumShouldMatch)).ToList();
+            var queries = metadataFilterQuery.Filters.Select(BuildMetadataFilterObjectQuery).ToList();
             return metadataFilterQuery.LinkCombineOperators == "AND" ? new BoolQuery { Must = queries } : new BoolQuery { Should = queries };
         }
 
@@ -207,7 +207,7 @@ namespace GALREVAN.SearchService.Common
         /// LinkCombineOperators ("AND", else OR). TEXT values compare whole (keyword); INCLUDE is contained in the
         /// whole value, in any case.
         /// </summary>
-        private static QueryContainer BuildMetadataFilterObjectQuery(MetadataFilterObject filter, double minimumShouldMatch)
+        private static QueryContainer BuildMetadataFilterObjectQuery(MetadataFilterObject filter)
         {
             if (filter?.Compare == null || !filter.Compare.Any())
             {
@@ -224,9 +224,8 @@ namespace GALREVAN.SearchService.Common
                     continue;
                 }
 
-                var valueField = compare.DataType == "TEXT"
-                    ? Infer.Field<SearchDocument>(x => x.Metadata.Suffix(filter.FieldName).Suffix("keyword"))
-                    : field;
+                var keywordField = Infer.Field<SearchDocument>(x => x.Metadata.Suffix(filter.FieldName).Suffix("keyword"));
+                var valueField = compare.DataType == "TEXT" ? keywordField : field;
                 queries.Add(compare.FieldOperator switch
                 {
                     "EQ" => new TermQuery { Field = valueField, Value = compare.FieldValues },
@@ -234,7 +233,7 @@ namespace GALREVAN.SearchService.Common
                     "LE" => new TermRangeQuery { Field = valueField, LessThanOrEqualTo = compare.FieldValues },
                     "GT" => new TermRangeQuery { Field = valueField, GreaterThan = compare.FieldValues },
                     "GE" => new TermRangeQuery { Field = valueField, GreaterThanOrEqualTo = compare.FieldValues },
-                    "INCLUDE" => new WildcardQuery { Field = Infer.Field<SearchDocument>(x => x.Metadata.Suffix(filter.FieldName).Suffix("keyword")), Value = "*" + compare.FieldValues + "*", CaseInsensitive = true },
+                    "INCLUDE" => new WildcardQuery { Field = keywordField, Value = "*" + compare.FieldValues + "*", CaseInsensitive = true },
                     _ => null
                 });
             }
