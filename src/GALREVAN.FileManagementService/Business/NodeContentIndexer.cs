@@ -50,7 +50,7 @@ public class NodeContentIndexer: INodeContentIndexer
             var pageSize = 100;
             queryModel.PageSize = pageSize;
             var totalCount = await _nodeContentRepository.GetCountAsync(applicationId, queryModel);
-            var totalPages = (int)Math.Ceiling((double)totalCount / (double)pageSize);
+            var totalPages = (int)Math.Ceiling((double)totalCount / pageSize);
             _logger.LogInformation($"Found {totalPages} pages for {totalCount} {nameof(NodeContentEntity)}.");
             for (var currentPage = startPage; currentPage <= totalPages; currentPage++)
             {

@@ -101,7 +101,7 @@ namespace GALREVAN.FileManagementService.Business.Nodes
                 Sort = sorts
             };
 
-            var res = await client.GetPagedAsync(searchRequest, (PaginationRequest)query);
+            var res = await client.GetPagedAsync(searchRequest, query);
             return res;
         }
 

@@ -33,7 +33,7 @@ namespace GALREVAN.IndexedFileService.Business.Files
         
         protected override Task<IEnumerable<FileEntity>> ConvertSearchDocumentsToFileEntities(Guid applicationId, IEnumerable<SearchDocumentResponseModel> searchDocuments)
         {
-            return ConvertSearchDocumentsToFileEntities((IEnumerable<SearchDocument>)searchDocuments);
+            return ConvertSearchDocumentsToFileEntities(searchDocuments);
         }
         
         protected virtual Task<IEnumerable<FileEntity>> ConvertSearchDocumentsToFileEntities(IEnumerable<SearchDocument> searchDocuments)

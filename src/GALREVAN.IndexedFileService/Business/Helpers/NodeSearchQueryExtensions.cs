@@ -3,7 +3,6 @@ using GALREVAN.FileManagementService.Entities.Enums;
 using GALREVAN.FileManagementService.Models;
 using GALREVAN.SearchService.Common.Helper;
 using GALREVAN.SearchService.Entities;
-using System.Linq.Expressions;
 
 namespace GALREVAN.IndexedFileService.Business.Helpers
 {
@@ -13,43 +12,43 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
         public static QueryContainer BuildSimpleNodeBaseQuery(this NodeBaseQueryModel query, Guid applicationId)
         {
             QueryContainer queryContainer = null;
-            queryContainer &= ((TermQuery)new TermQuery
+            queryContainer &= new TermQuery
             {
-                Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("IsDeleted")), (double?)null, (string)null),
+                Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("IsDeleted")),
                 Value = false
-            });
+            };
 
-            queryContainer &= ((TermQuery)new TermQuery
+            queryContainer &= new TermQuery
             {
-                Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.ApplicationId.Suffix("keyword")), (double?)null, (string)null),
+                Field = Infer.Field<SearchDocument>(x => x.ApplicationId.Suffix("keyword")),
                 Value = applicationId.ToString()
-            });
+            };
             if (!query.IncludeFile)
             {
-                queryContainer &= ((QueryContainer)new BoolQuery
+                queryContainer &= new BoolQuery
                 {
                     MustNot = new List<QueryContainer> {
                         new TermQuery
                         {
-                            Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("NodeTypeObj").Suffix("keyword")), (double?)null, (string)null),
+                            Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("NodeTypeObj").Suffix("keyword")),
                             Value = "File"
                         }
                     }
-                });
+                };
             }
             MinimumShouldMatch percentage = MinimumShouldMatch.Percentage(100.0);
             if (query.Id.HasValue)
             {
-                queryContainer &= ((QueryContainer)new MatchQuery
+                queryContainer &= new MatchQuery
                 {
-                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.Id), (double?)null, (string)null),
+                    Field = Infer.Field<SearchDocument>(x => x.Id),
                     Query = query.Id.Value.ToString(),
                     MinimumShouldMatch = percentage
-                });
+                };
             }
             if (query.ListId != null && query.ListId.Any())
             {
-                queryContainer &= SearchQueryHelper.BuildListSearchQuery<Guid>(query.ListId, (Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.Id));
+                queryContainer &= SearchQueryHelper.BuildListSearchQuery<Guid>(query.ListId, x => x.Id);
             }
             if (query.ListTextSearch != null && query.ListTextSearch.Any())
             {
@@ -61,52 +60,52 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
             }
             if (query.OwnerId.HasValue)
             {
-                queryContainer &= ((TermQuery)new TermQuery
+                queryContainer &= new TermQuery
                 {
-                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.OwnerId.Suffix("keyword")), (double?)null, (string)null),
+                    Field = Infer.Field<SearchDocument>(x => x.OwnerId.Suffix("keyword")),
                     Value = query.OwnerId.Value.ToString()
-                });
+                };
             }
             if (query.Types != null && query.Types.Any())
             {
-                queryContainer &= SearchQueryHelper.BuildListSearchQuery<string>(query.Types, (Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("Type").Suffix("keyword")));
+                queryContainer &= SearchQueryHelper.BuildListSearchQuery<string>(query.Types, x => x.AdditionProperties.Suffix("Type").Suffix("keyword"));
             }
             if (query.Labels != null && query.Labels.Any())
             {
-                queryContainer &= SearchQueryHelper.BuildListSearchQuery<string>(query.Labels, (Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("Labels").Suffix("keyword")));
+                queryContainer &= SearchQueryHelper.BuildListSearchQuery<string>(query.Labels, x => x.AdditionProperties.Suffix("Labels").Suffix("keyword"));
             }
             if (query.WorkflowState != null && query.WorkflowState.Any())
             {
-                queryContainer &= SearchQueryHelper.BuildListSearchQuery(query.WorkflowState, (Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("WorkflowState").Suffix("keyword")));
+                queryContainer &= SearchQueryHelper.BuildListSearchQuery(query.WorkflowState, x => x.AdditionProperties.Suffix("WorkflowState").Suffix("keyword"));
             }
             if (!query.IncludeFile)
             {
-                queryContainer &= ((QueryContainer)new BoolQuery
+                queryContainer &= new BoolQuery
                 {
                     MustNot = new List<QueryContainer> {
      new TermQuery
      {
-         Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("NodeTypeObj").Suffix("keyword")), (double?)null, (string)null),
+         Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("NodeTypeObj").Suffix("keyword")),
          Value = NodeTypeEnum.File
      }
                 }
-                });
+                };
             }
             if (query.IsPublish.HasValue)
             {
-                queryContainer &= ((QueryContainer)new MatchQuery
+                queryContainer &= new MatchQuery
                 {
-                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("IsPublish")), (double?)null, (string)null),
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("IsPublish")),
                     Query = query.IsPublish.Value.ToString()
-                });
+                };
             }
             if (query.IsSearchable.HasValue)
             {
-                queryContainer &= ((QueryContainer)new MatchQuery
+                queryContainer &= new MatchQuery
                 {
-                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("IsSearchable").Suffix("keyword")), (double?)null, (string)null),
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("IsSearchable").Suffix("keyword")),
                     Query = query.IsSearchable.Value.ToString()
-                });
+                };
             }
             if (query.RelatedRoles != null && query.RelatedRoles.Any())
             {
@@ -115,11 +114,11 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                 {
                     list.Add(new MatchQuery
                     {
-                        Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("RelatedRoleCode")), (double?)null, (string)null),
+                        Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("RelatedRoleCode")),
                         Query = "*" + relatedRole + "*",
                         MinimumShouldMatch = percentage
                     });
-                    queryContainer &= (QueryContainer)new BoolQuery
+                    queryContainer &= new BoolQuery
                     {
                         Should = list
                     };
@@ -131,50 +130,50 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
             }
             if (query.LastModifiedDateFrom.HasValue)
             {
-                queryContainer &= ((QueryContainer)new DateRangeQuery
+                queryContainer &= new DateRangeQuery
                 {
-                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("LastModifiedOnDate")), (double?)null, (string)null),
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("LastModifiedOnDate")),
                     GreaterThanOrEqualTo = query.LastModifiedDateFrom.Value
-                });
+                };
             }
             if (query.LastModifiedDateTo.HasValue)
             {
-                queryContainer &= ((QueryContainer)new DateRangeQuery
+                queryContainer &= new DateRangeQuery
                 {
-                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("LastModifiedOnDate")), (double?)null, (string)null),
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("LastModifiedOnDate")),
                     LessThanOrEqualTo = query.LastModifiedDateTo.Value
-                });
+                };
             }
             if (query.CreatedOnDateFrom.HasValue)
             {
-                queryContainer &= ((QueryContainer)new DateRangeQuery
+                queryContainer &= new DateRangeQuery
                 {
-                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("CreatedOnDate")), (double?)null, (string)null),
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("CreatedOnDate")),
                     GreaterThanOrEqualTo = query.CreatedOnDateFrom.Value
-                });
+                };
             }
             if (query.CreatedOnDateTo.HasValue)
             {
-                queryContainer &= ((QueryContainer)new DateRangeQuery
+                queryContainer &= new DateRangeQuery
                 {
-                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("CreatedOnDate")), (double?)null, (string)null),
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("CreatedOnDate")),
                     LessThanOrEqualTo = query.CreatedOnDateTo.Value
-                });
+                };
             }
             if (query.PublishDateFrom.HasValue)
             {
                 List<QueryContainer> publishFromQueries = new List<QueryContainer>();
                 publishFromQueries.Add(new DateRangeQuery
                 {
-                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("PublishStartDate")), (double?)null, (string)null),
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("PublishStartDate")),
                     GreaterThanOrEqualTo = query.PublishDateFrom.Value
                 });
                 publishFromQueries.Add(new DateRangeQuery
                 {
-                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("PublishEndDate")), (double?)null, (string)null),
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("PublishEndDate")),
                     GreaterThanOrEqualTo = query.PublishDateFrom.Value
                 });
-                queryContainer &= (QueryContainer)new BoolQuery
+                queryContainer &= new BoolQuery
                 {
                     Should = publishFromQueries
                 };
@@ -184,22 +183,22 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                 List<QueryContainer> publishToQueries = new List<QueryContainer>();
                 publishToQueries.Add(new DateRangeQuery
                 {
-                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("PublishStartDate")), (double?)null, (string)null),
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("PublishStartDate")),
                     LessThanOrEqualTo = query.PublishDateTo.Value
                 });
                 publishToQueries.Add(new DateRangeQuery
                 {
-                    Field = Infer.Field<SearchDocument>((Expression<Func<SearchDocument, object>>)((SearchDocument x) => x.AdditionProperties.Suffix("PublishEndDate")), (double?)null, (string)null),
+                    Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("PublishEndDate")),
                     LessThanOrEqualTo = query.PublishDateTo.Value
                 });
-                queryContainer &= (QueryContainer)new BoolQuery
+                queryContainer &= new BoolQuery
                 {
                     Should = publishToQueries
                 };
             }
             if (!string.IsNullOrEmpty(query.RawQueryES))
             {
-                queryContainer &= (QueryContainer)new RawQuery(query.RawQueryES);
+                queryContainer &= new RawQuery(query.RawQueryES);
             }
             return queryContainer;
         }
