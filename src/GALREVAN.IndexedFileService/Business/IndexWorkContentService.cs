@@ -83,11 +83,9 @@ namespace GALREVAN.IndexedFileService.Business
         {
             var result = await base.SaveAsync(applicationId, workContents, actorId);
 
-            var indexEntities = result;
+            BackgroundJob.Enqueue(() => _nodeMngIndexer.IndexWorkContents(applicationId, result));
 
-            BackgroundJob.Enqueue(() => _nodeMngIndexer.IndexWorkContents(applicationId, indexEntities));
-
-            return indexEntities;
+            return result;
         }
         public override async Task<WorkContentEntity> SaveAsync(Guid applicationId, WorkContentEntity workContent, Guid actorId)
         {
@@ -96,9 +94,7 @@ namespace GALREVAN.IndexedFileService.Business
 
         public override async Task<WorkContentEntity> DeleteAsync(Guid applicationId, Guid workContentId, Guid actorId)
         {
-            var nodeContent = await base.DeleteAsync(applicationId, workContentId, actorId);
-
-            var workcontent = nodeContent;
+            var workcontent = await base.DeleteAsync(applicationId, workContentId, actorId);
 
             BackgroundJob.Enqueue(() => _nodeMngIndexer.DeleteIndexedNode(applicationId, workcontent));
 

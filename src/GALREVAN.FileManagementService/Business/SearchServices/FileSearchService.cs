@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using Nest;
-using Elasticsearch.Net;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using GALREVAN.FileManagementService.Common;
@@ -178,7 +177,6 @@ namespace GALREVAN.FileManagementService.Business.SearchServices
             {
                 Query = new BoolQuery { Must = new QueryContainer[] { fullIndentifierQuery, securedQuery } },
             };
-            var requestString = client.RequestResponseSerializer.SerializeToString(request);
 
             return await client.GetPagedAsync(request, query);
         }

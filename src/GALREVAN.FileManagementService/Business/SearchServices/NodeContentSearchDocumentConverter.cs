@@ -39,7 +39,6 @@ public class NodeContentSearchDocumentConverter : DefaultSearchDocumentConverter
         var props = document.AdditionProperties;
         var propName = string.Empty;
         
-        propName = "FileExt";
         propName = "Type";
         TryAddProps(props, propName, "node-paragraph");
 

@@ -29,7 +29,6 @@ public class NodeSearchDocumentConverter : NodeBaseDocumentConverter<NodeEntity>
         var props = document.AdditionProperties;
         var propName = string.Empty;
         var type = Utils.RemoveSpecialCharacters(Utils.RemoveVietnameseSign(item.Type));
-        propName = "FileExt";
         propName = "Type";
         TryAddProps(props, propName,  string.IsNullOrWhiteSpace(type)? "Folder" :  type);
         if (!string.IsNullOrWhiteSpace(type))
