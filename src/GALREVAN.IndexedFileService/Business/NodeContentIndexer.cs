@@ -66,7 +66,7 @@ namespace GALREVAN.IndexedFileService.Business
 
                 var totalPages = (int)Math.Ceiling(totalCount / (double)pageSize);
 
-                _logger.LogInformation($"Found {totalPages} pages for {totalCount} {"NodeContentEntity"}.");
+                _logger.LogInformation($"Found {totalPages} pages for {totalCount} {nameof(NodeContentEntity)}.");
 
                 for (int currentPage = startPage; currentPage <= totalPages; currentPage++)
                 {
@@ -92,14 +92,14 @@ namespace GALREVAN.IndexedFileService.Business
             {
                 if (queryModel != null)
                 {
-                    var resultTask = await _nodeContentRepository.ListAllAsync(applicationId, queryModel);
+                    var entities = await _nodeContentRepository.ListAllAsync(applicationId, queryModel);
 
-                    await IndexNodeContents(applicationId, resultTask, queryModel.CurrentPage ?? 1);
+                    await IndexNodeContents(applicationId, entities, queryModel.CurrentPage ?? 1);
                 }
             }
             catch (Exception ex)
             {
-                _logger.LogError(ex, $"Failed to index the {"NodeContentEntity"}. Current page: {queryModel.CurrentPage ?? 1}, page size {queryModel.PageSize ?? 100}.");
+                _logger.LogError(ex, $"Failed to index the {nameof(NodeContentEntity)}. Current page: {queryModel.CurrentPage ?? 1}, page size {queryModel.PageSize ?? 100}.");
             }
         }
         #endregion
@@ -109,13 +109,13 @@ namespace GALREVAN.IndexedFileService.Business
         {
             var nodeContentList = nodeContents.ToList();
 
-            _logger.LogInformation($"-- Indexing {"NodeContentEntity"} page {currentPage}, {nodeContentList.Count()} {"NodeContentEntity"}(s).");
+            _logger.LogInformation($"-- Indexing {nameof(NodeContentEntity)} page {currentPage}, {nodeContentList.Count()} {nameof(NodeContentEntity)}(s).");
 
             var indexingResult = await _nodeContentSearchService.IndexAsync(applicationId, nodeContentList);
 
             _logger.LogInformation("--    " + string.Join("|", indexingResult));
 
-            _logger.LogInformation($"-- Finish indexing {"NodeContentEntity"} page {currentPage}");
+            _logger.LogInformation($"-- Finish indexing {nameof(NodeContentEntity)} page {currentPage}");
         }
 
         [DisableMultipleQueuedItemsFilter]

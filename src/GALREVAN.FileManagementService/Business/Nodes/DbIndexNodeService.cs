@@ -71,7 +71,7 @@ namespace GALREVAN.FileManagementService.Business.Nodes
             }
 
             var res = await GetAllSearchDocumentAsync(applicationId, query, searchSetting);
-            return res.Content.Where(x => Guid.TryParse(x.Id, out var id1) && Guid.TryParse(x.ApplicationId, out Guid id11)).Select(x => new BaseIdEntity { Id = Guid.Parse(x.Id), ApplicationId = Guid.Parse(x.ApplicationId) });
+            return res.Content.Where(x => Guid.TryParse(x.Id, out _) && Guid.TryParse(x.ApplicationId, out _)).Select(x => new BaseIdEntity { Id = Guid.Parse(x.Id), ApplicationId = Guid.Parse(x.ApplicationId) });
         }
         public override async Task<Pagination<NodeEntity>> GetAllAsync(Guid applicationId, NodeQueryModel query)
         {
@@ -148,7 +148,7 @@ namespace GALREVAN.FileManagementService.Business.Nodes
 
         protected virtual async Task<IEnumerable<NodeEntity>> ConvertSearchDocumentsToNodeEntities(Guid applicationId, IEnumerable<SearchDocumentResponseModel> searchDocuments)
         {
-            var nodeIds = searchDocuments.Where(x => Guid.TryParse(x.Id, out var id)).Select(x => Guid.Parse(x.Id)).ToList();
+            var nodeIds = searchDocuments.Where(x => Guid.TryParse(x.Id, out _)).Select(x => Guid.Parse(x.Id)).ToList();
 
             return await base.ListByIdsAsync(applicationId, nodeIds);
         }

@@ -92,17 +92,17 @@ namespace GALREVAN.FileManagementService.Business.Nodes
             }
             if (document.AdditionProperties.TryGetValue("IsPublish", out var isPublish))
             {
-                if (bool.TryParse(isPublish?.ToString(), out var bisPublish))
+                if (bool.TryParse(isPublish?.ToString(), out var isPublishBool))
                 {
-                    node.IsPublish = bisPublish;
+                    node.IsPublish = isPublishBool;
                 }
             }
 
             if (document.AdditionProperties.TryGetValue("IsSearchable", out var isSearchable))
             {
-                if (bool.TryParse(isSearchable?.ToString(), out var bisSearchable))
+                if (bool.TryParse(isSearchable?.ToString(), out var isSearchableBool))
                 {
-                    node.IsSearchable = bisSearchable;
+                    node.IsSearchable = isSearchableBool;
                 }
             }
             if (document.AdditionProperties.TryGetValue("Code", out var code))

@@ -109,10 +109,10 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
             }
             if (query.RelatedRoles != null && query.RelatedRoles.Any())
             {
-                List<QueryContainer> list = new List<QueryContainer>();
+                List<QueryContainer> relatedRoleQueries = new List<QueryContainer>();
                 foreach (string relatedRole in query.RelatedRoles)
                 {
-                    list.Add(new MatchQuery
+                    relatedRoleQueries.Add(new MatchQuery
                     {
                         Field = Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("RelatedRoleCode")),
                         Query = "*" + relatedRole + "*",
@@ -120,7 +120,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                     });
                     queryContainer &= new BoolQuery
                     {
-                        Should = list
+                        Should = relatedRoleQueries
                     };
                 }
             }
@@ -252,7 +252,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
         {
             var orders = SearchQueryHelper.BuildSimpleBaseSorts(sortExpression);
 
-            var orders1 = SearchQueryHelper.BuildSimpleBaseSorts(sortExpression, x =>
+            var additionOrders = SearchQueryHelper.BuildSimpleBaseSorts(sortExpression, x =>
             {
                 switch (x)
                 {
@@ -263,7 +263,7 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
                 };
 
             });
-            orders.AddRange(orders1);
+            orders.AddRange(additionOrders);
             return orders;
         }
 
@@ -277,12 +277,12 @@ namespace GALREVAN.IndexedFileService.Business.Helpers
             QueryContainer queryContainer = null;
             if (query.ParentId.HasValue && query.ParentId != Guid.Empty)
             {
-                var filePath = query.GetRecursive is true
+                var parentIdField = query.GetRecursive is true
                 ? Infer.Field<SearchDocument>(x => x.ParentIds)
                 : Infer.Field<SearchDocument>(x => x.AdditionProperties.Suffix("ParentId").Suffix("keyword"));
                 queryContainer &= new TermQuery()
                 {
-                    Field = filePath,
+                    Field = parentIdField,
                     Value = query.ParentId.Value.ToString(),
                 };
             }

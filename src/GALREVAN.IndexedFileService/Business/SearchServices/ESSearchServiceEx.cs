@@ -16,16 +16,16 @@ namespace GALREVAN.IndexedFileService.Business.SearchServices
 
         protected override async Task<ElasticClient> BuildClient(ElasticSearchSettings settings)
         {
-            var xClient = await base.BuildClient(settings);
+            var client = await base.BuildClient(settings);
 
             var indexName = this.BuildIndexName(settings);
 
-            if (!xClient.Indices.Exists(indexName).Exists)
+            if (!client.Indices.Exists(indexName).Exists)
             {
-                xClient.Indices.Create(indexName, c => c.Map<SearchDocument>(mm => mm.AutoMap()));
+                client.Indices.Create(indexName, c => c.Map<SearchDocument>(mm => mm.AutoMap()));
             }
 
-            return xClient;
+            return client;
         }
     }
 }
