@@ -57,7 +57,7 @@ public class NodeContentIndexer: INodeContentIndexer
                 queryModel.CurrentPage = currentPage;
                 await IndexNodeContents(applicationId, queryModel);
 
-                _logger.LogInformation($"Finish indexing node paragraphs/contents. Current page: {queryModel.CurrentPage}/{totalPages}, page size {queryModel.PageSize.GetValueOrDefault(100)}.");
+                _logger.LogInformation($"Finish indexing node paragraphs/contents. Current page: {queryModel.CurrentPage}/{totalPages}, page size {queryModel.PageSize.GetValueOrDefault(pageSize)}.");
             }
         }
         catch (Exception e)

@@ -71,7 +71,7 @@ public class NodeMngIndexer : INodeMngIndexer
             {
                 queryModel.CurrentPage = currentPage;
                 await IndexNodes(applicationId, queryModel);
-                _logger.LogInformation($"Finish indexing {nameof(NodeEntity)}. Current page: {queryModel.CurrentPage}/{totalPages}, page size {queryModel.PageSize ?? 100}.");
+                _logger.LogInformation($"Finish indexing {nameof(NodeEntity)}. Current page: {queryModel.CurrentPage}/{totalPages}, page size {queryModel.PageSize ?? pageSize}.");
             }
         }
         catch (Exception ex)

@@ -74,7 +74,7 @@ namespace GALREVAN.IndexedFileService.Business
 
                     await IndexNodeContents(applicationId, queryModel);
 
-                    _logger.LogInformation($"Finish indexing nodes. Current page: {queryModel.CurrentPage}/{totalPages}, page size {queryModel.PageSize ?? 100}.");
+                    _logger.LogInformation($"Finish indexing nodes. Current page: {queryModel.CurrentPage}/{totalPages}, page size {queryModel.PageSize ?? pageSize}.");
                 }
             }
             catch (Exception ex)
